@@ -4,6 +4,11 @@ using System;
 namespace Dorvodor.WVL2.Controls
 {
     /// <summary>
+    /// Represents the method that handles events about a <see cref="NetworkAdapterTreeNode"/>.
+    /// </summary>
+    public delegate void NetworkAdapterTreeNodeEventHandler(object sender, NetworkAdapterTreeNodeEventArgs e);
+
+    /// <summary>
     /// Event args class for events that use <see cref="NetworkAdapterTreeNode"/> as the subject.
     /// </summary>
     public class NetworkAdapterTreeNodeEventArgs : EventArgs

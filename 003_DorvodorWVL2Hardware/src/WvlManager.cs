@@ -176,7 +176,7 @@ namespace Dorvodor.WVL2.Hardware
 								{
 									WvlServerMode serverMode = WvlServerMode.None;
 
-									if (wvlClient.StartConfigSession(out serverMode))
+									if (wvlClient.StartConfigSession(ref serverMode))
 									{
 										// Don't care about outvars
 										stepComplete = true;
@@ -187,7 +187,7 @@ namespace Dorvodor.WVL2.Hardware
 								{
 									string stationName = null;
 
-									if (wvlClient.GetStationName(out stationName))
+									if (wvlClient.GetStationName(ref stationName))
 									{
 										wvlInfo.Name = stationName;
 										stepComplete = true;
@@ -198,7 +198,7 @@ namespace Dorvodor.WVL2.Hardware
 								{
 									string serialNumber = null;
 
-									if (wvlClient.GetSerialNumber(out serialNumber))
+									if (wvlClient.GetSerialNumber(ref serialNumber))
 									{
 										wvlInfo.SerialNumber = serialNumber;
 										stepComplete = true;
@@ -211,7 +211,7 @@ namespace Dorvodor.WVL2.Hardware
 
 									// The MAC address step counts as complete even when the call
 									// fails.
-									wvlClient.GetMacAddress(out macAddress);
+									wvlClient.GetMacAddress(ref macAddress);
 									wvlInfo.MacAddress = macAddress;
 									stepComplete = true;
 								}
@@ -220,7 +220,7 @@ namespace Dorvodor.WVL2.Hardware
 								{
 									string firmwareVersion = null;
 
-									if (wvlClient.GetFirmwareVersion(out firmwareVersion))
+									if (wvlClient.GetFirmwareVersion(ref firmwareVersion))
 									{
 										wvlInfo.FirmwareVersion = firmwareVersion;
 										stepComplete = true;
@@ -231,7 +231,7 @@ namespace Dorvodor.WVL2.Hardware
 								{
 									string ipAddress = null;
 
-									if (wvlClient.GetIPAddress(out ipAddress))
+									if (wvlClient.GetIPAddress(ref ipAddress))
 									{
 										wvlInfo.IPAddress = ipAddress;
 										stepComplete = true;
@@ -242,7 +242,7 @@ namespace Dorvodor.WVL2.Hardware
 								{
 									string subnetMask = null;
 
-									if (wvlClient.GetSubnetMask(out subnetMask))
+									if (wvlClient.GetSubnetMask(ref subnetMask))
 									{
 										wvlInfo.SubnetMask = subnetMask;
 										stepComplete = true;
@@ -253,7 +253,7 @@ namespace Dorvodor.WVL2.Hardware
 								{
 									string defaultGateway = null;
 
-									if (wvlClient.GetDefaultGateway(out defaultGateway))
+									if (wvlClient.GetDefaultGateway(ref defaultGateway))
 									{
 										wvlInfo.DefaultGateway = defaultGateway;
 										stepComplete = true;
@@ -264,7 +264,7 @@ namespace Dorvodor.WVL2.Hardware
 								{
 									bool dhcpEnabled = false;
 
-									if (wvlClient.GetDhcpMode(out dhcpEnabled))
+									if (wvlClient.GetDhcpMode(ref dhcpEnabled))
 									{
 										wvlInfo.DhcpEnabled = dhcpEnabled;
 										stepComplete = true;
@@ -275,7 +275,7 @@ namespace Dorvodor.WVL2.Hardware
 								{
 									string ssid = null;
 
-									if (wvlClient.GetSsid(out ssid))
+									if (wvlClient.GetSsid(ref ssid))
 									{
 										wvlInfo.Ssid = ssid;
 										stepComplete = true;
@@ -286,7 +286,7 @@ namespace Dorvodor.WVL2.Hardware
 								{
 									OperatingMode operatingMode = OperatingMode.AdHoc;
 
-									if (wvlClient.GetOperatingMode(out operatingMode))
+									if (wvlClient.GetOperatingMode(ref operatingMode))
 									{
 										wvlInfo.OperatingMode = operatingMode;
 										stepComplete = true;
@@ -297,7 +297,7 @@ namespace Dorvodor.WVL2.Hardware
 								{
 									NetworkAuthentication networkAuthentication = NetworkAuthentication.Open;
 
-									if (wvlClient.GetNetworkAuthentication(out networkAuthentication))
+									if (wvlClient.GetNetworkAuthentication(ref networkAuthentication))
 									{
 										wvlInfo.NetworkAuthentication = networkAuthentication;
 										stepComplete = true;
@@ -306,9 +306,9 @@ namespace Dorvodor.WVL2.Hardware
 								break;
 							case 12:
 								{
-									DataEncryption dataEncryption = DataEncryption.Disabled;
+									DataEncryption dataEncryption = DataEncryption.EncryptionDisabled;
 
-									if (wvlClient.GetDataEncryption(out dataEncryption))
+									if (wvlClient.GetDataEncryption(ref dataEncryption))
 									{
 										wvlInfo.DataEncryption = dataEncryption;
 										stepComplete = true;
@@ -320,7 +320,7 @@ namespace Dorvodor.WVL2.Hardware
 									string networkKey = null;
 									short networkKeyIndex = 0;
 
-									if (wvlClient.GetNetworkKey(out networkKey, out networkKeyIndex))
+									if (wvlClient.GetNetworkKey(ref networkKey, ref networkKeyIndex))
 									{
 										wvlInfo.NetworkKey = networkKey;
 										wvlInfo.NetworkKeyIndex = networkKeyIndex;

@@ -1,0 +1,10 @@
+#!/bin/bash
+# Starts a WVL2 unit stand-in on loopback, then WVL2 Explorer (inside Xvfb when there is no display).
+cd "$(dirname "$0")" || exit 1
+dotnet build WVL2Explorer.sln -nologo -v q -clp:ErrorsOnly || exit 1
+mkdir -p "${TMPDIR:-/tmp}/wvl2-files"
+mono stubs/Wvl2Device/bin/Debug/net48/Wvl2Device.exe --address 127.0.0.1 --files "${TMPDIR:-/tmp}/wvl2-files" &
+unit=$!
+trap 'kill $unit' EXIT
+program=001_DorvodorWVL2GUIProperties/bin/Debug/net48/Dorvodor.WVL2.GUI.exe
+if [ -n "$DISPLAY" ]; then mono "$program"; else xvfb-run -a mono "$program"; fi
