@@ -6,6 +6,10 @@ dotnet build WVL2Explorer.sln -nologo -v q -clp:ErrorsOnly || exit 1
 
 packages=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')
 runner="$packages/xunit.runner.console/2.9.3/tools/net472/xunit.console.exe"
+# Mono runs each registered wait (WvlListenerDiag has four) on a thread-pool thread, and the pool
+# grows slowly from one thread a core: WvlCommTcp's 100 ms connect then times out. A larger pool
+# minimum avoids that.
+export MONO_THREADS_PER_CPU=8
 # WvlManager keeps its INI under LocalApplicationData, which Mono takes from XDG_DATA_HOME.
 export XDG_DATA_HOME=$(mktemp -d)
 results="$XDG_DATA_HOME/results.xml"

@@ -16,56 +16,21 @@ namespace Dorvodor.WVL2.Hardware
         /// <summary>
         /// The pipes: index 0 control, 1 bulk in, 2 bulk out.
         /// </summary>
-        private UsbPipe[] pipes;
-
-        /// <summary>
-        /// Set by Dispose; pipes of a disposed device refuse transfers.
-        /// </summary>
-        private bool disposed;
+        private UsbPipe[] pipes = new UsbPipe[3];
 
         /// <summary>
         /// Builds the device from what WinDriver's attach callback reports.
         /// </summary>
         /// <param name="hDevice">WinDriver's device handle.</param>
         /// <param name="info">The device information.</param>
-        /// <exception cref="System.ArgumentException">
-        /// The device information has no bulk in or no bulk out pipe.
-        /// </exception>
         public UsbDevice(IntPtr hDevice, WDU_DEVICE info)
         {
             this.handle = hDevice;
-
-            // The control pipe is pipe 0 when the information does not list it.
-            UsbPipe control = new UsbPipe(this, 0);
-            UsbPipe bulkIn = null;
-            UsbPipe bulkOut = null;
-
-            if (info.Pipes != null)
+            foreach (WDU_PIPE_INFO pipe in info.Pipes)
             {
-                // The first pipe of each kind is taken.
-                foreach (WDU_PIPE_INFO pipe in info.Pipes)
-                {
-                    if (pipe.type == WDU_PIPE_TYPE.Control)
-                    {
-                        control = new UsbPipe(this, pipe.dwNumber);
-                    }
-                    else if (pipe.type == WDU_PIPE_TYPE.Bulk && pipe.direction == WDU_PIPE_DIRECTION.In && bulkIn == null)
-                    {
-                        bulkIn = new UsbPipe(this, pipe.dwNumber);
-                    }
-                    else if (pipe.type == WDU_PIPE_TYPE.Bulk && pipe.direction == WDU_PIPE_DIRECTION.Out && bulkOut == null)
-                    {
-                        bulkOut = new UsbPipe(this, pipe.dwNumber);
-                    }
-                }
+                int index = pipe.type == WDU_PIPE_TYPE.Control ? 0 : pipe.direction == WDU_PIPE_DIRECTION.In ? 1 : 2;
+                this.pipes[index] = new UsbPipe(this, pipe.dwNumber);
             }
-
-            if (bulkIn == null || bulkOut == null)
-            {
-                throw new ArgumentException("The device has no bulk in and bulk out pipes.", "info");
-            }
-
-            this.pipes = new UsbPipe[] { control, bulkIn, bulkOut };
         }
 
         /// <summary>
@@ -91,23 +56,10 @@ namespace Dorvodor.WVL2.Hardware
         }
 
         /// <summary>
-        /// Gets whether the device was disposed.
-        /// </summary>
-        internal bool IsDisposed
-        {
-            get
-            {
-                return this.disposed;
-            }
-        }
-
-        /// <summary>
-        /// Releases the device. Its pipes refuse transfers afterwards; the handle stays readable
-        /// so a detached device can still be matched.
+        /// Releases the device. WinDriver owns the handle, so there is nothing to free here.
         /// </summary>
         public void Dispose()
         {
-            this.disposed = true;
         }
     }
 
@@ -126,11 +78,6 @@ namespace Dorvodor.WVL2.Hardware
         /// </summary>
         private uint number;
 
-        /// <summary>
-        /// Builds a pipe of a device.
-        /// </summary>
-        /// <param name="device">The device.</param>
-        /// <param name="number">WinDriver's pipe number.</param>
         internal UsbPipe(UsbDevice device, uint number)
         {
             this.device = device;
@@ -146,16 +93,10 @@ namespace Dorvodor.WVL2.Hardware
         /// <param name="length">Number of bytes to write, or the most to read.</param>
         /// <param name="bytesTransferred">Number of bytes actually transferred.</param>
         /// <param name="timeout">Timeout in milliseconds.</param>
-        /// <returns>WinDriver's status; WD_INVALID_HANDLE once the device is disposed.</returns>
+        /// <returns>WinDriver's status.</returns>
         public WD_ERROR_CODES TransferBulk(bool read, uint options, byte[] buffer, uint length,
             ref uint bytesTransferred, uint timeout)
         {
-            if (this.device.IsDisposed)
-            {
-                bytesTransferred = 0;
-                return WD_ERROR_CODES.WD_INVALID_HANDLE;
-            }
-
             return (WD_ERROR_CODES)wdu_lib_decl.WDU_TransferBulk(this.device.Handle, this.number,
                 read ? 1u : 0u, options, buffer, length, ref bytesTransferred, timeout);
         }

@@ -2,75 +2,52 @@
 // System.Management throws NotImplementedException. It answers from this machine's real network interfaces
 // (see LocalAdapters.cs) and has only the members Dorvodor.WVL2.Hardware's NetworkAdapterManager uses.
 
-using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.Globalization;
+using System.Text.RegularExpressions;
+using System.Threading;
 
 namespace System.Management
 {
 	/// <summary>A WMI object: its class and its named properties.</summary>
 	public class ManagementBaseObject
 	{
-		private readonly string namespacePath;
-		private readonly string className;
 		private readonly Dictionary<string, object> properties;
 
-		internal ManagementBaseObject(string namespacePath, string className, Dictionary<string, object> properties)
+		internal ManagementBaseObject(string className, Dictionary<string, object> properties)
 		{
-			this.namespacePath = namespacePath;
-			this.className = className;
+			ClassPath = new ManagementPath { ClassName = className };
 			this.properties = properties;
 		}
 
-		/// <summary>Gets a property's value (null where WMI has none); an unknown name throws "Not found".</summary>
+		/// <summary>Gets a property's value, null where WMI has none.</summary>
 		public object this[string propertyName]
 		{
-			get
-			{
-				object value;
-				if (propertyName == null || properties.TryGetValue(propertyName, out value) == false)
-				{
-					throw new ManagementException("Not found");
-				}
-				return value;
-			}
+			get { return properties[propertyName]; }
 		}
 
-		/// <summary>Gets the path of the object's class; ClassName is spelt as WMI spells it.</summary>
-		public ManagementPath ClassPath
-		{
-			get { return new ManagementPath("\\\\" + Environment.MachineName + "\\" + namespacePath + ":" + className); }
-		}
-
-		internal bool HasProperty(string propertyName)
-		{
-			return properties.ContainsKey(propertyName);
-		}
+		/// <summary>Gets the path of the object's class.</summary>
+		public ManagementPath ClassPath { get; }
 	}
 
 	/// <summary>An instance of a WMI class.</summary>
 	public class ManagementObject : ManagementBaseObject
 	{
-		internal ManagementObject(string namespacePath, string className, Dictionary<string, object> properties)
-			: base(namespacePath, className, properties)
+		internal ManagementObject(string className, Dictionary<string, object> properties)
+			: base(className, properties)
 		{
 		}
 	}
 
 	/// <summary>The objects a query or an enumeration returned.</summary>
-	public class ManagementObjectCollection : IEnumerable, IDisposable
+	public class ManagementObjectCollection : IEnumerable
 	{
-		private readonly List<ManagementBaseObject> objects;
+		private readonly List<ManagementObject> objects;
 
-		internal ManagementObjectCollection(List<ManagementBaseObject> objects)
+		internal ManagementObjectCollection(List<ManagementObject> objects)
 		{
 			this.objects = objects;
-		}
-
-		/// <summary>Gets the number of objects.</summary>
-		public int Count
-		{
-			get { return objects.Count; }
 		}
 
 		/// <summary>Enumerates the objects.</summary>
@@ -78,151 +55,64 @@ namespace System.Management
 		{
 			return objects.GetEnumerator();
 		}
-
-		/// <summary>Does nothing: nothing is held.</summary>
-		public void Dispose()
-		{
-		}
 	}
 
-	/// <summary>A WMI path: namespace and class, written "namespace:class" (e.g. "\\.\root\cimv2:Win32_NetworkAdapter").</summary>
+	/// <summary>A WMI path. Its parts are kept as given: this stand-in tells classes apart by name alone.</summary>
 	public class ManagementPath
 	{
-		private static ManagementPath defaultPath = new ManagementPath("\\\\.\\root\\cimv2");
-
-		/// <summary>Makes an empty path.</summary>
-		public ManagementPath()
-		{
-			NamespacePath = string.Empty;
-			ClassName = string.Empty;
-		}
-
-		/// <summary>Makes a path from its text.</summary>
-		public ManagementPath(string path)
-		{
-			Path = path;
-		}
-
-		/// <summary>Gets or sets the path a scope uses when none is given: \\.\root\cimv2.</summary>
+		/// <summary>Gets the path a scope uses by default: \\.\root\cimv2.</summary>
 		public static ManagementPath DefaultPath
 		{
-			get { return defaultPath; }
-			set { defaultPath = value; }
+			get { return new ManagementPath { Path = "\\\\.\\root\\cimv2" }; }
 		}
 
-		/// <summary>Gets or sets the namespace part (e.g. "root\cimv2", maybe with a "\\server\" before it).</summary>
+		/// <summary>Gets or sets the whole path.</summary>
+		public string Path { get; set; }
+
+		/// <summary>Gets or sets the namespace part.</summary>
 		public string NamespacePath { get; set; }
 
 		/// <summary>Gets or sets the class part.</summary>
 		public string ClassName { get; set; }
-
-		/// <summary>Gets or sets the whole path. Text without ':' is a namespace if it has a backslash, else a class.</summary>
-		public string Path
-		{
-			get
-			{
-				if (string.IsNullOrEmpty(ClassName))
-				{
-					return NamespacePath ?? string.Empty;
-				}
-				return string.IsNullOrEmpty(NamespacePath) ? ClassName : NamespacePath + ":" + ClassName;
-			}
-			set
-			{
-				string path = value ?? string.Empty;
-				int colon = path.IndexOf(':');
-				if (colon >= 0)
-				{
-					NamespacePath = path.Substring(0, colon);
-					ClassName = path.Substring(colon + 1);
-				}
-				else if (path.IndexOf('\\') >= 0 || path.IndexOf('/') >= 0)
-				{
-					NamespacePath = path;
-					ClassName = string.Empty;
-				}
-				else
-				{
-					NamespacePath = string.Empty;
-					ClassName = path;
-				}
-			}
-		}
-
-		/// <summary>Returns Path.</summary>
-		public override string ToString()
-		{
-			return Path;
-		}
 	}
 
 	/// <summary>The WMI namespace that operations work in.</summary>
 	public class ManagementScope
 	{
-		private ManagementPath path;
-
-		/// <summary>Makes a scope on ManagementPath.DefaultPath.</summary>
-		public ManagementScope()
-			: this((ManagementPath)null)
-		{
-		}
-
 		/// <summary>Makes a scope on a namespace path such as "ROOT\CIMV2".</summary>
 		public ManagementScope(string path)
-			: this(new ManagementPath(path))
+			: this(new ManagementPath { Path = path })
 		{
 		}
 
-		/// <summary>Makes a scope on a copy of the given path.</summary>
+		/// <summary>Makes a scope on the given path.</summary>
 		public ManagementScope(ManagementPath path)
 		{
 			Path = path;
 		}
 
-		/// <summary>Gets or sets the scope's path (a copy of ManagementPath.DefaultPath when set to null).</summary>
-		public ManagementPath Path
-		{
-			get { return path; }
-			set { path = new ManagementPath((value ?? ManagementPath.DefaultPath).Path); }
-		}
+		/// <summary>Gets the scope's path.</summary>
+		public ManagementPath Path { get; }
 	}
 
-	/// <summary>A query in WQL.</summary>
-	public abstract class ManagementQuery
+	/// <summary>A data query: "SELECT ... FROM class [WHERE property=literal]".</summary>
+	public class ObjectQuery
 	{
-		/// <summary>Gets or sets the query text.</summary>
-		public string QueryString { get; set; }
-	}
-
-	/// <summary>A data query: "SELECT ... FROM class [WHERE property=value]".</summary>
-	public class ObjectQuery : ManagementQuery
-	{
-		/// <summary>Makes an empty query.</summary>
-		public ObjectQuery()
-		{
-		}
-
 		/// <summary>Makes a query from its text.</summary>
 		public ObjectQuery(string query)
 		{
 			QueryString = query;
 		}
+
+		/// <summary>Gets the query text.</summary>
+		public string QueryString { get; }
 	}
 
 	/// <summary>Options for an enumeration; kept as given (the classes here have no subclasses).</summary>
 	public class EnumerationOptions
 	{
-		/// <summary>Makes the default options.</summary>
-		public EnumerationOptions()
-		{
-			BlockSize = 1;
-		}
-
 		/// <summary>Gets or sets whether subclasses are enumerated at every depth.</summary>
 		public bool EnumerateDeep { get; set; }
-
-		/// <summary>Gets or sets how many objects come back at a time.</summary>
-		public int BlockSize { get; set; }
 	}
 
 	/// <summary>Options for getting a class; nothing to set here.</summary>
@@ -233,56 +123,169 @@ namespace System.Management
 	/// <summary>A WMI class, whose instances can be listed.</summary>
 	public class ManagementClass
 	{
-		private readonly ManagementScope scope;
-		private readonly ManagementPath path;
+		private readonly string className;
 
-		/// <summary>Binds to the class in path, in path's namespace or else in scope's.</summary>
+		/// <summary>Binds to the class named in path.</summary>
 		public ManagementClass(ManagementScope scope, ManagementPath path, ObjectGetOptions options)
 		{
-			this.scope = scope ?? new ManagementScope();
-			this.path = path ?? new ManagementPath();
+			className = path.ClassName;
 		}
 
 		/// <summary>Lists the class's instances as they are now.</summary>
 		public ManagementObjectCollection GetInstances(EnumerationOptions options)
 		{
-			string namespacePath = string.IsNullOrEmpty(path.NamespacePath) ? scope.Path.NamespacePath : path.NamespacePath;
-			return new ManagementObjectCollection(LocalAdapters.Instances(namespacePath, path.ClassName));
+			return new ManagementObjectCollection(LocalAdapters.Query("SELECT * FROM " + className));
 		}
 	}
 
-	/// <summary>Runs a data query in a scope.</summary>
+	/// <summary>Runs a data query.</summary>
 	public class ManagementObjectSearcher : IDisposable
 	{
-		private readonly ManagementScope scope;
 		private readonly ObjectQuery query;
 
 		/// <summary>Makes a searcher for query in scope.</summary>
 		public ManagementObjectSearcher(ManagementScope scope, ObjectQuery query)
 		{
-			this.scope = scope ?? new ManagementScope();
-			this.query = query ?? new ObjectQuery();
+			this.query = query;
 		}
 
-		/// <summary>Runs the query now; an unknown class, namespace or query form throws ManagementException.</summary>
+		/// <summary>Runs the query now; a class other than the two adapter classes throws ManagementException.</summary>
 		public ManagementObjectCollection Get()
 		{
-			return new ManagementObjectCollection(LocalAdapters.Query(scope.Path.NamespacePath, query.QueryString));
+			return new ManagementObjectCollection(LocalAdapters.Query(query.QueryString));
 		}
 
-		/// <summary>Does nothing: nothing is held. May be called any number of times.</summary>
+		/// <summary>Does nothing: nothing is held.</summary>
 		public void Dispose()
 		{
 		}
 	}
 
-	/// <summary>An error reported by WMI; Message is WMI's text, such as "Not supported" or "Invalid class".</summary>
+	/// <summary>An error reported by WMI.</summary>
 	public class ManagementException : SystemException
 	{
 		/// <summary>Makes an exception with a message.</summary>
 		public ManagementException(string message)
 			: base(message)
 		{
+		}
+	}
+
+	/// <summary>Handles ManagementEventWatcher.EventArrived.</summary>
+	public delegate void EventArrivedEventHandler(object sender, EventArrivedEventArgs e);
+
+	/// <summary>Data of ManagementEventWatcher.EventArrived.</summary>
+	public class EventArrivedEventArgs : EventArgs
+	{
+		internal EventArrivedEventArgs(ManagementBaseObject newEvent)
+		{
+			NewEvent = newEvent;
+		}
+
+		/// <summary>Gets the event object; its "TargetInstance" is the Win32_NetworkAdapter instance concerned.</summary>
+		public ManagementBaseObject NewEvent { get; }
+	}
+
+	/// <summary>An event query: "SELECT ... FROM event class WITHIN seconds ...".</summary>
+	public class EventQuery
+	{
+		/// <summary>Gets or sets the query text.</summary>
+		public string QueryString { get; set; }
+	}
+
+	/// <summary>Options of a ManagementEventWatcher; kept as given (events come one at a time here).</summary>
+	public class EventWatcherOptions
+	{
+		/// <summary>Gets or sets how many events are handed over at a time.</summary>
+		public int BlockSize { get; set; }
+	}
+
+	/// <summary>
+	/// Watches the network adapters: Start takes a first look, then a background thread looks again every
+	/// WITHIN seconds of the query and raises EventArrived once for each adapter that appeared, changed (any
+	/// Win32_NetworkAdapter or Win32_NetworkAdapterConfiguration value) or vanished. A vanished adapter's
+	/// TargetInstance carries its Index alone, its other properties null.
+	/// </summary>
+	public class ManagementEventWatcher : IDisposable
+	{
+		private ManualResetEvent stopped;
+
+		/// <summary>Raised on the watcher's thread for each event.</summary>
+		public event EventArrivedEventHandler EventArrived;
+
+		/// <summary>Gets the options, ready to set.</summary>
+		public EventWatcherOptions Options { get; } = new EventWatcherOptions();
+
+		/// <summary>Gets the event query; it must have a WITHIN clause.</summary>
+		public EventQuery Query { get; } = new EventQuery();
+
+		/// <summary>Gets the scope, ready to set.</summary>
+		public ManagementScope Scope { get; } = new ManagementScope(ManagementPath.DefaultPath);
+
+		/// <summary>Starts watching; does nothing while already started.</summary>
+		public void Start()
+		{
+			if (stopped != null)
+			{
+				return;
+			}
+			string within = Regex.Match(Query.QueryString, @"WITHIN\s+([\d.]+)", RegexOptions.IgnoreCase).Groups[1].Value;
+			TimeSpan interval = TimeSpan.FromSeconds(double.Parse(within, CultureInfo.InvariantCulture));
+			ManualResetEvent stop = stopped = new ManualResetEvent(false);
+			Dictionary<uint, LocalAdapters.Adapter> known = LocalAdapters.Snapshot();
+			var thread = new Thread(delegate() { Poll(stop, interval, known); });
+			thread.IsBackground = true;
+			thread.Start();
+		}
+
+		/// <summary>Stops watching without waiting for the thread: no event is raised after it. Does nothing when not started.</summary>
+		public void Stop()
+		{
+			ManualResetEvent stop = Interlocked.Exchange(ref stopped, null);
+			if (stop != null)
+			{
+				stop.Set();
+			}
+		}
+
+		/// <summary>Stops watching.</summary>
+		public void Dispose()
+		{
+			Stop();
+		}
+
+		private void Poll(ManualResetEvent stop, TimeSpan interval, Dictionary<uint, LocalAdapters.Adapter> known)
+		{
+			while (stop.WaitOne(interval) == false)
+			{
+				Dictionary<uint, LocalAdapters.Adapter> now = LocalAdapters.Snapshot();
+				var targets = new List<ManagementObject>();
+				foreach (uint index in known.Keys)
+				{
+					if (now.ContainsKey(index) == false)
+					{
+						targets.Add(LocalAdapters.NewAdapter(index, null, null, null));
+					}
+				}
+				foreach (KeyValuePair<uint, LocalAdapters.Adapter> adapter in now)
+				{
+					LocalAdapters.Adapter before;
+					if (known.TryGetValue(adapter.Key, out before) == false || before.Signature != adapter.Value.Signature)
+					{
+						targets.Add(adapter.Value.Instance);
+					}
+				}
+				known = now;
+				foreach (ManagementObject target in targets)
+				{
+					EventArrivedEventHandler handler = EventArrived;
+					if (handler != null && stop.WaitOne(0) == false)
+					{
+						handler(this, new EventArrivedEventArgs(new ManagementBaseObject("__InstanceModificationEvent",
+							new Dictionary<string, object> { { "TargetInstance", target } })));
+					}
+				}
+			}
 		}
 	}
 }

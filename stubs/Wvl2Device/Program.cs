@@ -1,8 +1,7 @@
-// STAND-IN for one WVL2 unit (a device that cannot be had here): runs one Wvl2Unit until
-// Ctrl+C or until the process is killed. Loopback addresses only.
+// STAND-IN for one WVL2 unit (a device that cannot be had here): runs one Wvl2Unit until the
+// process is killed, printing each command it answers.
 //
-//   mono Wvl2Device.exe [--address 127.0.0.1] [--serial 000123456789] [--name "WVL2 Unit"]
-//                       [--files /tmp/wvl2-files] [--quiet]
+//   mono Wvl2Device.exe [--address 127.0.0.1] [--serial 000123456789] [--name "WVL2 Unit"] [--files DIR]
 
 using System;
 using System.IO;
@@ -14,75 +13,28 @@ namespace Wvl2Device
     {
         public static int Main(string[] args)
         {
-            Wvl2Unit unit;
-            bool quiet = false;
-            try
+            Wvl2Unit unit = new Wvl2Unit();
+            for (int i = 0; i < args.Length; i += 2)
             {
-                unit = new Wvl2Unit();
-                for (int i = 0; i < args.Length; i++)
+                string value = i + 1 < args.Length ? args[i + 1] : null;
+                switch (value == null ? null : args[i])
                 {
-                    string option = args[i];
-                    if (option == "--quiet")
-                    {
-                        quiet = true;
-                        continue;
-                    }
-                    if (i + 1 >= args.Length)
-                    {
-                        return Usage("missing value for " + option);
-                    }
-                    string value = args[++i];
-                    switch (option)
-                    {
-                        case "--address": unit.Address = value; break;
-                        case "--serial": unit.SerialNumber = value; break;
-                        case "--name": unit.StationName = value; break;
-                        case "--files": unit.FileFolder = Path.GetFullPath(value); break;
-                        default: return Usage("unknown option " + option);
-                    }
+                    case "--address": unit.Address = unit.IPAddress = value; break;
+                    case "--serial": unit.SerialNumber = value; break;
+                    case "--name": unit.StationName = value; break;
+                    case "--files": unit.FileFolder = Path.GetFullPath(value); break;
+                    default:
+                        Console.Error.WriteLine("usage: Wvl2Device.exe [--address 127.x.x.x] [--serial TEXT] [--name TEXT] [--files FOLDER]");
+                        return 2;
                 }
             }
-            catch (ArgumentException e)
-            {
-                return Usage(e.Message);
-            }
 
-            if (!quiet)
-            {
-                unit.Log = TextWriter.Synchronized(Console.Out);
-            }
-
-            ManualResetEvent exit = new ManualResetEvent(false);
-            Console.CancelKeyPress += (sender, e) =>
-            {
-                e.Cancel = true;
-                exit.Set();
-            };
-
-            try
-            {
-                unit.Start();
-            }
-            catch (System.Net.Sockets.SocketException e)
-            {
-                Console.Error.WriteLine("Wvl2Device: cannot serve at {0}:{1}: {2}", unit.Address, Wvl2Unit.ConfigPort, e.Message);
-                return 1;
-            }
-
-            Console.WriteLine("WVL2 unit {0} \"{1}\" serving at {2}:{3}, beaconing to 127.0.0.1:{4}, files in {5}",
-                unit.SerialNumber, unit.StationName, unit.Address, Wvl2Unit.ConfigPort, Wvl2Unit.BeaconPort, unit.FileFolder);
-
-            exit.WaitOne();
-            unit.Stop();
-            Console.WriteLine("WVL2 unit {0} stopped", unit.SerialNumber);
+            unit.Log = Console.Out;
+            unit.Start();
+            Console.WriteLine("WVL2 unit {0} \"{1}\" serving at {2}:1717, beaconing to 127.0.0.1:9294, files in {3}",
+                unit.SerialNumber, unit.StationName, unit.Address, unit.FileFolder);
+            Thread.Sleep(Timeout.Infinite);
             return 0;
-        }
-
-        private static int Usage(string error)
-        {
-            Console.Error.WriteLine("Wvl2Device: " + error);
-            Console.Error.WriteLine("usage: Wvl2Device.exe [--address 127.x.x.x] [--serial TEXT] [--name TEXT] [--files FOLDER] [--quiet]");
-            return 2;
         }
     }
 }

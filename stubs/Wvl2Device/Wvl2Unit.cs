@@ -1,11 +1,13 @@
 // STAND-IN for one WVL2 unit (an Ethernet-to-wireless bridge, a device that cannot be had here).
-// Written from the program's own callers (WvlClient.cs for the configuration protocol,
-// WvlListenerUdp.cs.cs for the beacon); it keeps its settings in memory and stores received files
-// in a folder. It only ever serves at, and sends to, loopback addresses.
+// Written from the program's own callers: WvlClient.cs for the configuration protocol,
+// WvlListenerUdp.cs.cs for the beacon. It keeps its settings in memory and stores received files
+// in a folder. Its IPAddress setting only takes loopback addresses, since beacons carry it and
+// the manager connects to it.
 
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -15,669 +17,300 @@ using Dorvodor.WVL2.Hardware;
 namespace Wvl2Device
 {
     /// <summary>
-    /// One simulated WVL2 unit. It answers the configuration protocol on TCP port 1717 at
-    /// <see cref="Address"/> (one thread per connection) and, through <see cref="Answer"/>, for the
-    /// Jungo stand-in's simulated USB device; while started it beacons to UDP 127.0.0.1:9294
-    /// every 2 s.
+    /// One simulated WVL2 unit: answers the configuration protocol on TCP port 1717 at
+    /// <see cref="Address"/> (one thread per connection) and through <see cref="Answer"/> (for the
+    /// Jungo stand-in); while started, beacons to UDP 127.0.0.1:9294 every 2 s.
+    /// Answer status: 0 done, 1 unknown, malformed or refused.
     /// </summary>
-    /// <remarks>
-    /// Answer status values (big-endian Int16 after the client id): 0 ok, 1 unknown command,
-    /// 2 malformed packet, 3 value refused, 4 file transfer failed. The IPAddress setting only
-    /// takes loopback addresses, since beacons carry it and clients connect to it.
-    /// </remarks>
     public class Wvl2Unit : IDisposable
     {
-        /// <summary>TCP port of the configuration protocol.</summary>
-        public const int ConfigPort = 1717;
-        /// <summary>UDP port beacons go to, on 127.0.0.1.</summary>
-        public const int BeaconPort = 9294;
-        /// <summary>Time between beacons, in milliseconds.</summary>
-        public const int BeaconInterval = 2000;
-
-        private const byte Header1 = 3;
-        private const byte Header2 = 3;
-        /// <summary>Header, length, command, client id.</summary>
-        private const int CommandHeaderSize = 9;
-        /// <summary>The client receives each answer into 256 bytes: 11 fixed, 245 data.</summary>
-        private const int MaxAnswerData = 245;
-        /// <summary>Largest file accepted by TransferFile.</summary>
-        private const int MaxFileSize = 64 * 1024 * 1024;
-        /// <summary>A transfer with no packet for this long is abandoned.</summary>
-        private static readonly TimeSpan TransferIdleLimit = TimeSpan.FromSeconds(5);
-
-        private const short StatusOk = 0;
-        private const short StatusUnknownCommand = 1;
-        private const short StatusMalformed = 2;
-        private const short StatusRefused = 3;
-        private const short StatusTransferFailed = 4;
-
-        /// <summary>Serializes commands from all connections and the USB side.</summary>
         private readonly object sync = new object();
-        /// <summary>Protocol state of the USB side (the Answer method).</summary>
-        private readonly Session usbSession = new Session("usb");
-
-        private readonly object runLock = new object();
-        private ManualResetEvent stopEvent;
-        private Socket listener;
-        private Thread acceptThread;
-        private Thread beaconThread;
         private readonly List<Socket> connections = new List<Socket>();
+        private readonly ManualResetEvent stop = new ManualResetEvent(false);
+        private Socket listener;
 
-        private string address;
-        private string ipAddress;
-        private byte[] macAddress = new byte[] { 0x00, 0x0F, 0x3F, 0x12, 0x34, 0x56 };
-        private int tattleTaleCount;
-
-        /// <summary>
-        /// A unit at 127.0.0.1.
-        /// </summary>
-        public Wvl2Unit()
-            : this("127.0.0.1")
-        {
-        }
+        /// <summary>The file being received by TransferFile (one at a time), or null.</summary>
+        private MemoryStream file;
+        private int fileSize;
+        private string fileName;
 
         /// <summary>
         /// A unit at a loopback address; its IPAddress setting starts equal to it.
         /// </summary>
-        public Wvl2Unit(string address)
+        public Wvl2Unit(string address = "127.0.0.1")
         {
-            Address = address;
-            StationName = "WVL2 Unit";
-            SerialNumber = "000123456789";
-            FirmwareVersion = "1.4.2";
-            ApplicationVersion = "2.1.0.7";
-            SubnetMask = "255.0.0.0";
-            DefaultGateway = "0.0.0.0";
-            DhcpEnabled = false;
-            Ssid = "WVL2";
-            OperatingMode = OperatingMode.Infrastructure;
-            NetworkAuthentication = NetworkAuthentication.WPA2_PSK;
-            DataEncryption = DataEncryption.AES;
-            NetworkKey = "wvl2-network-key";
-            NetworkKeyIndex = 1;
-            ServerMode = WvlServerMode.None;
-            TattleTale = NewTattleTale();
-            FileFolder = Path.Combine(Path.GetTempPath(), "wvl2-files");
+            Address = IPAddress = address;
         }
 
-        #region Settings
+        /// <summary>The address the unit serves TCP at, taken at Start.</summary>
+        public string Address { get; set; }
 
-        /// <summary>
-        /// The loopback address the unit serves TCP at (default 127.0.0.1). A change takes effect
-        /// at the next Start. While the IPAddress setting still equals the old address, it follows.
-        /// </summary>
-        /// <exception cref="ArgumentException">Not a loopback IPv4 address.</exception>
-        public string Address
-        {
-            get { return address; }
-            set
-            {
-                RequireLoopback(value, "Address");
-                if (ipAddress == null || ipAddress == address)
-                {
-                    ipAddress = value;
-                }
-                address = value;
-            }
-        }
+        /// <summary>The IP address setting, carried by beacons.</summary>
+        public string IPAddress { get; set; }
 
-        /// <summary>
-        /// The IP address setting (carried by beacons). Loopback IPv4 addresses only.
-        /// </summary>
-        /// <exception cref="ArgumentException">Not a loopback IPv4 address.</exception>
-        public string IPAddress
-        {
-            get { return ipAddress; }
-            set
-            {
-                RequireLoopback(value, "IPAddress");
-                ipAddress = value;
-            }
-        }
-
-        public string StationName { get; set; }
-
-        public string SerialNumber { get; set; }
-
-        /// <summary>
-        /// The 6-byte MAC address (a copy is kept and returned).
-        /// </summary>
-        /// <exception cref="ArgumentException">Not 6 bytes.</exception>
-        public byte[] MacAddress
-        {
-            get { return (byte[])macAddress.Clone(); }
-            set
-            {
-                if (value == null || value.Length != 6)
-                {
-                    throw new ArgumentException("A MAC address has 6 bytes.", "MacAddress");
-                }
-                macAddress = (byte[])value.Clone();
-            }
-        }
-
-        public string FirmwareVersion { get; set; }
+        /// <summary>The 6-byte MAC address.</summary>
+        public byte[] MacAddress { get; set; } = new byte[] { 0x00, 0x0F, 0x3F, 0x12, 0x34, 0x56 };
 
         /// <summary>Version text, such as "2.1.0.7".</summary>
-        public string ApplicationVersion { get; set; }
+        public string ApplicationVersion { get; set; } = "2.1.0.7";
 
-        public string SubnetMask { get; set; }
-
-        public string DefaultGateway { get; set; }
-
+        public string StationName { get; set; } = "WVL2 Unit";
+        public string SerialNumber { get; set; } = "000123456789";
+        public string FirmwareVersion { get; set; } = "1.4.2";
+        public string SubnetMask { get; set; } = "255.0.0.0";
+        public string DefaultGateway { get; set; } = "0.0.0.0";
         public bool DhcpEnabled { get; set; }
-
-        public string Ssid { get; set; }
-
-        public OperatingMode OperatingMode { get; set; }
-
-        public NetworkAuthentication NetworkAuthentication { get; set; }
-
-        public DataEncryption DataEncryption { get; set; }
-
-        public string NetworkKey { get; set; }
-
-        public short NetworkKeyIndex { get; set; }
-
+        public string Ssid { get; set; } = "WVL2";
+        public OperatingMode OperatingMode { get; set; } = OperatingMode.Infrastructure;
+        public NetworkAuthentication NetworkAuthentication { get; set; } = NetworkAuthentication.WPA2_PSK;
+        public DataEncryption DataEncryption { get; set; } = DataEncryption.AES;
+        public string NetworkKey { get; set; } = "wvl2-network-key";
+        public short NetworkKeyIndex { get; set; } = 1;
         public WvlServerMode ServerMode { get; set; }
 
         /// <summary>Text beacons carry; ClientConfigApplySettings gives it a new value.</summary>
-        public string TattleTale { get; set; }
+        public string TattleTale { get; set; } = NewTattleTale();
 
         /// <summary>Folder received files are stored in (created when needed).</summary>
-        public string FileFolder { get; set; }
+        public string FileFolder { get; set; } = Path.Combine(Path.GetTempPath(), "wvl2-files");
 
         /// <summary>When set, one line is written for each command answered.</summary>
         public TextWriter Log { get; set; }
 
-        #endregion
-
         /// <summary>
-        /// Whether the unit is serving and beaconing.
+        /// Starts serving TCP at Address:1717 and beaconing. Call once.
         /// </summary>
-        public bool IsStarted
-        {
-            get { lock (runLock) { return listener != null; } }
-        }
-
-        /// <summary>
-        /// Starts serving TCP at Address:1717 and beaconing. Does nothing when already started.
-        /// </summary>
-        /// <exception cref="SocketException">The port cannot be bound.</exception>
         public void Start()
         {
-            lock (runLock)
-            {
-                if (listener != null)
-                {
-                    return;
-                }
-
-                Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-                try
-                {
-                    socket.Bind(new IPEndPoint(System.Net.IPAddress.Parse(address), ConfigPort));
-                    socket.Listen(16);
-                }
-                catch
-                {
-                    socket.Close();
-                    throw;
-                }
-
-                listener = socket;
-                stopEvent = new ManualResetEvent(false);
-
-                acceptThread = new Thread(AcceptLoop);
-                acceptThread.IsBackground = true;
-                acceptThread.Name = "WVL2 unit " + address + " accept";
-                acceptThread.Start(new object[] { socket, stopEvent });
-
-                beaconThread = new Thread(BeaconLoop);
-                beaconThread.IsBackground = true;
-                beaconThread.Name = "WVL2 unit " + address + " beacon";
-                beaconThread.Start(stopEvent);
-            }
+            listener = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            listener.Bind(new IPEndPoint(System.Net.IPAddress.Parse(Address), 1717));
+            listener.Listen(16);
+            new Thread(AcceptLoop) { IsBackground = true }.Start();
+            new Thread(BeaconLoop) { IsBackground = true }.Start();
         }
 
         /// <summary>
-        /// Stops serving and beaconing, closes every connection and releases the port.
+        /// Stops serving and beaconing, closes every connection and frees the port.
         /// </summary>
-        public void Stop()
-        {
-            Thread accept, beacon;
-            lock (runLock)
-            {
-                if (listener == null)
-                {
-                    return;
-                }
-
-                stopEvent.Set();
-                listener.Close();
-                listener = null;
-
-                lock (connections)
-                {
-                    foreach (Socket connection in connections)
-                    {
-                        CloseAbortively(connection);
-                    }
-                    connections.Clear();
-                }
-
-                accept = acceptThread;
-                beacon = beaconThread;
-                acceptThread = null;
-                beaconThread = null;
-            }
-
-            accept.Join(2000);
-            beacon.Join(2000);
-        }
-
         public void Dispose()
         {
-            Stop();
+            if (listener == null)
+            {
+                return;
+            }
+            lock (connections)
+            {
+                stop.Set();
+                listener.Close();
+                connections.ForEach(Abort);
+                connections.Clear();
+            }
         }
 
-        #region Protocol
-
         /// <summary>
-        /// Answers one command packet as the unit's USB side: returns the answer packets in
-        /// order (two only for the last piece of a file transfer: the chunk acknowledgement, then
-        /// the stored-file answer). This is the handler to plug into the Jungo stand-in.
+        /// Answers one command packet (the USB side): the answers in order, two only for the end
+        /// of a file transfer (the acknowledgement, then the stored-file answer).
         /// </summary>
         public byte[][] Answer(byte[] packet)
         {
-            int storagePause;
-            return Answer(usbSession, packet, out storagePause);
+            int pause;
+            return Answer(packet, out pause);
         }
 
         /// <summary>
-        /// Protocol state of one connection: a file transfer in progress.
+        /// Answers one packet; pause is the storage pause in ms before a second answer.
         /// </summary>
-        private sealed class Session
+        private byte[][] Answer(byte[] packet, out int pause)
         {
-            public readonly string Name;
-            public MemoryStream File;
-            public int FileSize;
-            public string FileName;
-            public DateTime LastTransferPacket;
-
-            public Session(string name)
-            {
-                Name = name;
-            }
-
-            public void EndTransfer()
-            {
-                File = null;
-                FileName = null;
-            }
-        }
-
-        /// <summary>
-        /// Answers one packet within a session. storagePause is the wait, in ms, to leave before
-        /// sending the second answer when there is one.
-        /// </summary>
-        private byte[][] Answer(Session session, byte[] packet, out int storagePause)
-        {
-            storagePause = 0;
-            if (packet == null)
-            {
-                packet = new byte[0];
-            }
-
+            pause = 0;
             byte command = packet.Length > 4 ? packet[4] : (byte)0;
-            int clientId = packet.Length >= CommandHeaderSize ? ReadInt32(packet, 5) : 0;
-            WvlConfigCommand cmd = (WvlConfigCommand)command;
-
+            int clientId = packet.Length >= 9 ? ReadInt32(packet, 5) : 0;
             lock (sync)
             {
-                if (packet.Length < CommandHeaderSize || packet[0] != Header1 || packet[1] != Header2 ||
-                    ReadInt16(packet, 2) != packet.Length - 4)
+                try
                 {
-                    session.EndTransfer();
-                    return Reply(session, command, clientId, StatusMalformed, null, "malformed packet");
-                }
-
-                byte[] data = new byte[packet.Length - CommandHeaderSize];
-                Array.Copy(packet, CommandHeaderSize, data, 0, data.Length);
-
-                if (cmd != WvlConfigCommand.TransferFile)
-                {
-                    // Any other command abandons a transfer in progress.
-                    session.EndTransfer();
-                }
-
-                if (!Enum.IsDefined(typeof(WvlConfigCommand), cmd))
-                {
-                    return Reply(session, command, clientId, StatusUnknownCommand, null, "unknown command");
-                }
-
-                if (cmd == WvlConfigCommand.TransferFile)
-                {
-                    return Transfer(session, clientId, data, out storagePause);
-                }
-
-                if (cmd.ToString().StartsWith("Get", StringComparison.Ordinal) ||
-                    cmd == WvlConfigCommand.ClientConfigStart || cmd == WvlConfigCommand.ClientConfigEnd ||
-                    cmd == WvlConfigCommand.ClientConfigApplySettings)
-                {
-                    if (data.Length != 0)
+                    if (packet[0] == 3 && packet[1] == 3 && ReadInt16(packet, 2) == packet.Length - 4)
                     {
-                        return Reply(session, command, clientId, StatusMalformed, null, "unexpected data");
+                        byte[] data = packet.Skip(9).ToArray();
+                        if (command == (byte)WvlConfigCommand.TransferFile)
+                        {
+                            return Transfer(clientId, data, out pause);
+                        }
+                        byte[] answer = Execute((WvlConfigCommand)command, data);
+                        if (answer != null)
+                        {
+                            return new[] { Reply(command, clientId, 0, answer) };
+                        }
                     }
-                    byte[] answer = Get(cmd);
-                    if (answer == null || answer.Length > MaxAnswerData)
-                    {
-                        return Reply(session, command, clientId, StatusRefused, null, "value cannot be sent");
-                    }
-                    return Reply(session, command, clientId, StatusOk, answer, null);
                 }
-
-                string refusal = Set(cmd, data);
-                return Reply(session, command, clientId, refusal == null ? StatusOk : StatusRefused, null, refusal);
+                catch (Exception)
+                {
+                    // Too short, or the file could not be stored: answered as refused below.
+                }
+                return new[] { Reply(command, clientId, 1, null) };
             }
         }
 
         /// <summary>
-        /// The data answered to a command without data; null when the setting cannot be sent.
+        /// Carries out a command other than TransferFile: the answer data, or null when refused.
         /// </summary>
-        private byte[] Get(WvlConfigCommand cmd)
+        private byte[] Execute(WvlConfigCommand command, byte[] data)
         {
-            switch (cmd)
+            string text = Encoding.ASCII.GetString(data);
+            switch (command)
             {
                 case WvlConfigCommand.ClientConfigStart: return Int16Bytes((int)ServerMode);
-                case WvlConfigCommand.ClientConfigEnd: return new byte[0];
-                case WvlConfigCommand.ClientConfigApplySettings:
-                    TattleTale = NewTattleTale();
-                    return new byte[0];
+                case WvlConfigCommand.ClientConfigEnd: break;
+                case WvlConfigCommand.ClientConfigApplySettings: TattleTale = NewTattleTale(); break;
                 case WvlConfigCommand.GetApplicationVersion: return Ascii(ApplicationVersion);
                 case WvlConfigCommand.GetFirmwareVersion: return Ascii(FirmwareVersion);
                 case WvlConfigCommand.GetSerialNumber: return Ascii(SerialNumber);
                 case WvlConfigCommand.GetMacAddress: return MacAddress;
                 case WvlConfigCommand.GetStationName: return Ascii(StationName);
+                case WvlConfigCommand.SetStationName: StationName = text; break;
                 case WvlConfigCommand.GetIPAddress: return Ascii(IPAddress);
-                case WvlConfigCommand.GetSubnetMask: return Ascii(SubnetMask);
-                case WvlConfigCommand.GetDefaultGateway: return Ascii(DefaultGateway);
-                case WvlConfigCommand.GetDhcpMode: return Int16Bytes(DhcpEnabled ? 1 : 0);
-                case WvlConfigCommand.GetSsid: return Ascii(Ssid);
-                case WvlConfigCommand.GetOperatingMode: return Int16Bytes((int)OperatingMode);
-                case WvlConfigCommand.GetNetworkAuthentication: return Int16Bytes((int)NetworkAuthentication);
-                case WvlConfigCommand.GetDataEncryption: return Int16Bytes((int)DataEncryption);
-                case WvlConfigCommand.GetNetworkKey:
+                case WvlConfigCommand.SetIPAddress:
+                    // Beacons carry it and the manager connects to it: loopback only.
+                    System.Net.IPAddress address;
+                    if (!System.Net.IPAddress.TryParse(text, out address) || !System.Net.IPAddress.IsLoopback(address))
                     {
-                        byte[] key = Ascii(NetworkKey);
-                        byte[] answer = new byte[2 + key.Length];
-                        Array.Copy(Int16Bytes(NetworkKeyIndex), answer, 2);
-                        Array.Copy(key, 0, answer, 2, key.Length);
-                        return answer;
+                        return null;
                     }
+                    IPAddress = text;
+                    break;
+                case WvlConfigCommand.GetSubnetMask: return Ascii(SubnetMask);
+                case WvlConfigCommand.SetSubnetMask: SubnetMask = text; break;
+                case WvlConfigCommand.GetDefaultGateway: return Ascii(DefaultGateway);
+                case WvlConfigCommand.SetDefaultGateway: DefaultGateway = text; break;
+                case WvlConfigCommand.GetDhcpMode: return Int16Bytes(DhcpEnabled ? 1 : 0);
+                case WvlConfigCommand.SetDhcpMode: DhcpEnabled = ReadInt16(data, 0) != 0; break;
+                case WvlConfigCommand.GetSsid: return Ascii(Ssid);
+                case WvlConfigCommand.SetSsid: Ssid = text; break;
+                case WvlConfigCommand.GetOperatingMode: return Int16Bytes((int)OperatingMode);
+                case WvlConfigCommand.SetOperatingMode: OperatingMode = (OperatingMode)ReadInt16(data, 0); break;
+                case WvlConfigCommand.GetNetworkAuthentication: return Int16Bytes((int)NetworkAuthentication);
+                case WvlConfigCommand.SetNetworkAuthentication:
+                    NetworkAuthentication = (NetworkAuthentication)ReadInt16(data, 0);
+                    break;
+                case WvlConfigCommand.GetDataEncryption: return Int16Bytes((int)DataEncryption);
+                case WvlConfigCommand.SetDataEncryption: DataEncryption = (DataEncryption)ReadInt16(data, 0); break;
+                case WvlConfigCommand.GetNetworkKey: return Int16Bytes(NetworkKeyIndex).Concat(Ascii(NetworkKey)).ToArray();
+                case WvlConfigCommand.SetNetworkKey:
+                    NetworkKeyIndex = ReadInt16(data, 0);
+                    NetworkKey = text.Substring(2);
+                    break;
                 default: return null;
             }
+            return new byte[0];
         }
 
         /// <summary>
-        /// Applies a Set command; returns null when done, or why it was refused.
+        /// TransferFile: the announcement (4-byte size, 2-byte type, ASCII name), then chunks; each
+        /// is acknowledged, and once every byte is in the file is stored and answered once more.
         /// </summary>
-        private string Set(WvlConfigCommand cmd, byte[] data)
-        {
-            string text;
-            short value;
-
-            switch (cmd)
-            {
-                case WvlConfigCommand.SetStationName:
-                    if (!ParseText(data, 0, out text)) return "not printable ASCII";
-                    StationName = text;
-                    return null;
-                case WvlConfigCommand.SetSsid:
-                    if (!ParseText(data, 0, out text)) return "not printable ASCII";
-                    Ssid = text;
-                    return null;
-                case WvlConfigCommand.SetIPAddress:
-                    if (!ParseText(data, 0, out text) || !IsLoopback(text)) return "not a loopback IPv4 address";
-                    IPAddress = text;
-                    return null;
-                case WvlConfigCommand.SetSubnetMask:
-                    if (!ParseText(data, 0, out text) || !IsIPv4(text)) return "not an IPv4 address";
-                    SubnetMask = text;
-                    return null;
-                case WvlConfigCommand.SetDefaultGateway:
-                    if (!ParseText(data, 0, out text) || !IsIPv4(text)) return "not an IPv4 address";
-                    DefaultGateway = text;
-                    return null;
-                case WvlConfigCommand.SetDhcpMode:
-                    if (data.Length != 2) return "not an Int16";
-                    DhcpEnabled = ReadInt16(data, 0) != 0;
-                    return null;
-                case WvlConfigCommand.SetOperatingMode:
-                    if (data.Length != 2 || !Enum.IsDefined(typeof(OperatingMode), (int)(value = ReadInt16(data, 0))))
-                        return "not an operating mode";
-                    OperatingMode = (OperatingMode)value;
-                    return null;
-                case WvlConfigCommand.SetNetworkAuthentication:
-                    if (data.Length != 2 || !Enum.IsDefined(typeof(NetworkAuthentication), (int)(value = ReadInt16(data, 0))))
-                        return "not a network authentication";
-                    NetworkAuthentication = (NetworkAuthentication)value;
-                    return null;
-                case WvlConfigCommand.SetDataEncryption:
-                    if (data.Length != 2 || !Enum.IsDefined(typeof(DataEncryption), (int)(value = ReadInt16(data, 0))))
-                        return "not a data encryption";
-                    DataEncryption = (DataEncryption)value;
-                    return null;
-                case WvlConfigCommand.SetNetworkKey:
-                    if (data.Length < 2 || !ParseText(data, 2, out text)) return "not an index and a key";
-                    NetworkKeyIndex = ReadInt16(data, 0);
-                    NetworkKey = text;
-                    return null;
-                default:
-                    return "unknown command";
-            }
-        }
-
-        /// <summary>
-        /// TransferFile: the announcement (size, type, name), then chunks until every byte is in;
-        /// the last chunk is acknowledged and then answered once more when the file is stored.
-        /// </summary>
-        private byte[][] Transfer(Session session, int clientId, byte[] data, out int storagePause)
+        private byte[][] Transfer(int clientId, byte[] data, out int pause)
         {
             const byte command = (byte)WvlConfigCommand.TransferFile;
-            storagePause = 0;
-
-            if (session.File != null && DateTime.UtcNow - session.LastTransferPacket > TransferIdleLimit)
+            pause = 0;
+            if (file == null)
             {
-                session.EndTransfer();
+                fileSize = ReadInt32(data, 0);
+                fileName = Encoding.ASCII.GetString(data, 6, data.Length - 6);
+                file = new MemoryStream();
+            }
+            else
+            {
+                file.Write(data, 0, data.Length);
+            }
+            if (file.Length < fileSize)
+            {
+                return new[] { Reply(command, clientId, 0, null) };
             }
 
-            if (session.File == null)
-            {
-                // Announcement: 4-byte size, 2-byte type, ASCII name.
-                string name;
-                if (data.Length < 7 || !ParseText(data, 6, out name))
-                {
-                    return Reply(session, command, clientId, StatusMalformed, null, "bad announcement");
-                }
-                int size = ReadInt32(data, 0);
-                short type = ReadInt16(data, 4);
-                if (size < 0 || size > MaxFileSize || !Enum.IsDefined(typeof(WvlTransferFileType), (int)type) ||
-                    name != Path.GetFileName(name) || name == "." || name == ".." ||
-                    name.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0)
-                {
-                    return Reply(session, command, clientId, StatusRefused, null, "file refused: " + name);
-                }
-
-                session.File = new MemoryStream();
-                session.FileSize = size;
-                session.FileName = name;
-                session.LastTransferPacket = DateTime.UtcNow;
-                byte[] ack = Reply(session, command, clientId, StatusOk, null, "announce " + name + ", " + size + " bytes")[0];
-                if (size > 0)
-                {
-                    return new byte[][] { ack };
-                }
-                return new byte[][] { ack, Store(session, clientId, out storagePause) };
-            }
-
-            if (session.File.Length + data.Length > session.FileSize)
-            {
-                session.EndTransfer();
-                return Reply(session, command, clientId, StatusMalformed, null, "chunk past the announced size");
-            }
-
-            session.File.Write(data, 0, data.Length);
-            session.LastTransferPacket = DateTime.UtcNow;
-            byte[] chunkAck = Reply(session, command, clientId, StatusOk, null,
-                "chunk " + session.File.Length + "/" + session.FileSize)[0];
-            if (session.File.Length < session.FileSize)
-            {
-                return new byte[][] { chunkAck };
-            }
-            return new byte[][] { chunkAck, Store(session, clientId, out storagePause) };
+            byte[] content = file.ToArray();
+            file = null;
+            Directory.CreateDirectory(FileFolder);
+            File.WriteAllBytes(Path.Combine(FileFolder, fileName), content);
+            // The client waits fileSize/50 ms + 30% (without limit under 50 bytes): pause half that.
+            pause = fileSize < 50 ? 5 : fileSize / 100;
+            return new[] { Reply(command, clientId, 0, null), Reply(command, clientId, 0, null) };
         }
 
         /// <summary>
-        /// Stores the completed file and builds the answer that follows the storage pause.
+        /// Builds one answer (header, length, command, client id, status, data) and logs it.
         /// </summary>
-        private byte[] Store(Session session, int clientId, out int storagePause)
+        private byte[] Reply(byte command, int clientId, int status, byte[] data)
         {
-            int size = session.FileSize;
-            // The client waits size/50 ms plus 30% (without limit under 50 bytes): pause size/200 ms,
-            // at least 5 ms, but never more than half the client's wait.
-            int clientWait = size / 50 + (int)(size / 50 * 0.3);
-            storagePause = Math.Max(5, size / 200);
-            if (clientWait > 0)
-            {
-                storagePause = Math.Min(storagePause, clientWait / 2);
-            }
-
-            string path = Path.Combine(FileFolder, session.FileName);
-            byte[] content = session.File.ToArray();
-            session.EndTransfer();
-            try
-            {
-                Directory.CreateDirectory(FileFolder);
-                File.WriteAllBytes(path, content);
-            }
-            catch (Exception e)
-            {
-                return Reply(session, (byte)WvlConfigCommand.TransferFile, clientId, StatusTransferFailed, null,
-                    "storing " + path + " failed: " + e.Message)[0];
-            }
-            return Reply(session, (byte)WvlConfigCommand.TransferFile, clientId, StatusOk, null,
-                "stored " + path + " (" + content.Length + " bytes)")[0];
-        }
-
-        /// <summary>
-        /// Builds one answer: header, length, command, client id, status, data; and logs it.
-        /// </summary>
-        private byte[][] Reply(Session session, byte command, int clientId, short status, byte[] data, string note)
-        {
-            int dataLength = data == null ? 0 : data.Length;
-            byte[] answer = new byte[11 + dataLength];
-            answer[0] = Header1;
-            answer[1] = Header2;
-            WriteInt16(answer, 2, (short)(answer.Length - 4));
+            data = data ?? new byte[0];
+            byte[] answer = new byte[11 + data.Length];
+            answer[0] = answer[1] = 3;
+            Int16Bytes(answer.Length - 4).CopyTo(answer, 2);
             answer[4] = command;
-            WriteInt32(answer, 5, clientId);
-            WriteInt16(answer, 9, status);
-            if (dataLength > 0)
+            Int16Bytes(clientId >> 16).CopyTo(answer, 5);
+            Int16Bytes(clientId).CopyTo(answer, 7);
+            Int16Bytes(status).CopyTo(answer, 9);
+            data.CopyTo(answer, 11);
+            if (Log != null)
             {
-                Array.Copy(data, 0, answer, 11, dataLength);
+                Log.WriteLine("{0:HH:mm:ss.fff} {1} {2}: status {3}", DateTime.Now, SerialNumber, (WvlConfigCommand)command, status);
             }
-
-            TextWriter log = Log;
-            if (log != null)
-            {
-                string name = Enum.IsDefined(typeof(WvlConfigCommand), (WvlConfigCommand)command)
-                    ? ((WvlConfigCommand)command).ToString() : "command " + command;
-                log.WriteLine("{0:HH:mm:ss.fff} {1} [{2}] {3}: status {4}{5}", DateTime.Now, SerialNumber,
-                    session.Name, name, status, note == null ? "" : " (" + note + ")");
-            }
-            return new byte[][] { answer };
+            return answer;
         }
 
-        #endregion
-
-        #region TCP and beacon
-
-        private void AcceptLoop(object state)
+        private void AcceptLoop()
         {
-            object[] args = (object[])state;
-            Socket socket = (Socket)args[0];
-            ManualResetEvent stop = (ManualResetEvent)args[1];
-
-            while (!stop.WaitOne(0))
+            while (true)
             {
                 Socket connection;
                 try
                 {
-                    connection = socket.Accept();
+                    connection = listener.Accept();
                 }
                 catch (Exception)
                 {
-                    return;
+                    return; // Dispose closed the listener.
                 }
-
                 lock (connections)
                 {
                     if (stop.WaitOne(0))
                     {
-                        CloseAbortively(connection);
+                        Abort(connection);
                         return;
                     }
                     connections.Add(connection);
                 }
-
-                Thread thread = new Thread(Serve);
-                thread.IsBackground = true;
-                thread.Name = "WVL2 unit " + address + " connection";
-                thread.Start(new object[] { connection, stop });
+                new Thread(() => Serve(connection)) { IsBackground = true }.Start();
             }
         }
 
         /// <summary>
         /// Serves one connection: reads each command whole, writes each answer in one Send.
         /// </summary>
-        private void Serve(object state)
+        private void Serve(Socket connection)
         {
-            object[] args = (object[])state;
-            Socket connection = (Socket)args[0];
-            ManualResetEvent stop = (ManualResetEvent)args[1];
-
             try
             {
                 connection.NoDelay = true;
-                Session session = new Session("tcp " + connection.RemoteEndPoint);
                 byte[] head = new byte[4];
-                while (ReadFully(connection, head, 0, 4))
+                while (ReadFully(connection, head, 0))
                 {
-                    int length = ReadInt16(head, 2);
-                    bool framed = head[0] == Header1 && head[1] == Header2 && length >= 0;
-                    byte[] packet = new byte[4 + (framed ? length : 0)];
+                    // Without a valid header the stream cannot be followed: answer and close.
+                    bool framed = head[0] == 3 && head[1] == 3;
+                    byte[] packet = framed ? new byte[4 + ReadInt16(head, 2)] : head;
                     Array.Copy(head, packet, 4);
-                    if (framed && !ReadFully(connection, packet, 4, length))
+                    if (!ReadFully(connection, packet, 4))
                     {
                         break;
                     }
-
-                    int storagePause;
-                    byte[][] answers = Answer(session, packet, out storagePause);
+                    int pause;
+                    byte[][] answers = Answer(packet, out pause);
                     connection.Send(answers[0]);
-                    for (int i = 1; i < answers.Length; i++)
+                    if (answers.Length > 1 && !stop.WaitOne(pause))
                     {
-                        if (stop.WaitOne(storagePause))
-                        {
-                            return;
-                        }
-                        connection.Send(answers[i]);
+                        connection.Send(answers[1]);
                     }
-
                     if (!framed)
                     {
-                        // Without a valid header the stream cannot be followed any further.
                         break;
                     }
                 }
@@ -690,60 +323,39 @@ namespace Wvl2Device
             {
                 lock (connections)
                 {
-                    connections.Remove(connection);
-                }
-                CloseAbortively(connection);
-            }
-        }
-
-        private void BeaconLoop(object state)
-        {
-            ManualResetEvent stop = (ManualResetEvent)state;
-            try
-            {
-                using (Socket udp = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp))
-                {
-                    udp.Bind(new IPEndPoint(System.Net.IPAddress.Parse(address), 0));
-                    IPEndPoint target = new IPEndPoint(System.Net.IPAddress.Loopback, BeaconPort);
-                    do
+                    if (connections.Remove(connection))
                     {
-                        string beacon = string.Join("\u0001", new string[]
-                        {
-                            IPAddress, SerialNumber, StationName, TattleTale, ServerMode.ToString()
-                        });
-                        try
-                        {
-                            udp.SendTo(Encoding.ASCII.GetBytes(beacon), target);
-                        }
-                        catch (SocketException)
-                        {
-                            // Nobody listening is no reason to stop beaconing.
-                        }
+                        Abort(connection);
                     }
-                    while (!stop.WaitOne(BeaconInterval));
-                }
-            }
-            catch (Exception e)
-            {
-                TextWriter log = Log;
-                if (log != null)
-                {
-                    log.WriteLine("{0} beacon stopped: {1}", SerialNumber, e.Message);
                 }
             }
         }
 
-        private static bool ReadFully(Socket socket, byte[] buffer, int offset, int count)
+        private void BeaconLoop()
         {
-            while (count > 0)
+            using (UdpClient udp = new UdpClient())
             {
-                int read = socket.Receive(buffer, offset, count, SocketFlags.None);
-                if (read <= 0)
+                IPEndPoint target = new IPEndPoint(System.Net.IPAddress.Loopback, 9294);
+                do
+                {
+                    byte[] beacon = Encoding.ASCII.GetBytes(string.Join("\u0001",
+                        IPAddress, SerialNumber, StationName, TattleTale, ServerMode));
+                    udp.Send(beacon, beacon.Length, target);
+                }
+                while (!stop.WaitOne(2000));
+            }
+        }
+
+        private static bool ReadFully(Socket socket, byte[] buffer, int offset)
+        {
+            while (offset < buffer.Length)
+            {
+                int read = socket.Receive(buffer, offset, buffer.Length - offset, SocketFlags.None);
+                if (read == 0)
                 {
                     return false;
                 }
                 offset += read;
-                count -= read;
             }
             return true;
         }
@@ -751,101 +363,35 @@ namespace Wvl2Device
         /// <summary>
         /// Closes with a reset, so no TIME_WAIT keeps the port from being bound again.
         /// </summary>
-        private static void CloseAbortively(Socket socket)
+        private static void Abort(Socket socket)
         {
-            try
-            {
-                socket.LingerState = new LingerOption(true, 0);
-            }
-            catch (Exception)
-            {
-            }
+            socket.LingerState = new LingerOption(true, 0);
             socket.Close();
         }
 
-        #endregion
-
-        #region Helpers
-
-        private string NewTattleTale()
+        private static string NewTattleTale()
         {
-            int count = Interlocked.Increment(ref tattleTaleCount);
-            return count.ToString("D4") + "-" + Guid.NewGuid().ToString("N").Substring(0, 8);
-        }
-
-        private static bool IsIPv4(string text)
-        {
-            System.Net.IPAddress parsed;
-            return System.Net.IPAddress.TryParse(text, out parsed) && parsed.AddressFamily == AddressFamily.InterNetwork &&
-                text.Split('.').Length == 4;
-        }
-
-        private static bool IsLoopback(string text)
-        {
-            return IsIPv4(text) && text.StartsWith("127.", StringComparison.Ordinal);
-        }
-
-        private static void RequireLoopback(string value, string name)
-        {
-            if (!IsLoopback(value))
-            {
-                throw new ArgumentException("Only loopback IPv4 addresses (127.x.x.x) are allowed here.", name);
-            }
-        }
-
-        /// <summary>
-        /// Reads data from offset as printable ASCII text.
-        /// </summary>
-        private static bool ParseText(byte[] data, int offset, out string text)
-        {
-            text = null;
-            for (int i = offset; i < data.Length; i++)
-            {
-                if (data[i] < 0x20 || data[i] > 0x7E)
-                {
-                    return false;
-                }
-            }
-            text = Encoding.ASCII.GetString(data, offset, data.Length - offset);
-            return true;
+            return Guid.NewGuid().ToString("N").Substring(0, 8);
         }
 
         private static byte[] Ascii(string text)
         {
-            return Encoding.ASCII.GetBytes(text ?? string.Empty);
+            return Encoding.ASCII.GetBytes(text);
         }
 
         private static byte[] Int16Bytes(int value)
         {
-            byte[] bytes = new byte[2];
-            WriteInt16(bytes, 0, (short)value);
-            return bytes;
+            return new byte[] { (byte)(value >> 8), (byte)value };
         }
 
         private static short ReadInt16(byte[] buffer, int offset)
         {
-            return (short)((buffer[offset] << 8) | buffer[offset + 1]);
+            return (short)(buffer[offset] << 8 | buffer[offset + 1]);
         }
 
         private static int ReadInt32(byte[] buffer, int offset)
         {
-            return (buffer[offset] << 24) | (buffer[offset + 1] << 16) | (buffer[offset + 2] << 8) | buffer[offset + 3];
+            return ReadInt16(buffer, offset) << 16 | (ushort)ReadInt16(buffer, offset + 2);
         }
-
-        private static void WriteInt16(byte[] buffer, int offset, short value)
-        {
-            buffer[offset] = (byte)(value >> 8);
-            buffer[offset + 1] = (byte)value;
-        }
-
-        private static void WriteInt32(byte[] buffer, int offset, int value)
-        {
-            buffer[offset] = (byte)(value >> 24);
-            buffer[offset + 1] = (byte)(value >> 16);
-            buffer[offset + 2] = (byte)(value >> 8);
-            buffer[offset + 3] = (byte)value;
-        }
-
-        #endregion
     }
 }

@@ -8,11 +8,9 @@
  *                              size-1 chars plus NUL; returns the chars copied.
  *   WritePrivateProfileString - sets a key, creating the file and section if missing; the
  *                              value is replaced in place, a new key goes at the end of its
- *                              section. A NULL value deletes the key, a NULL key the section.
+ *                              section.
  * Sections and keys match without regard to case; spaces around keys and values are
- * trimmed; CRLF and LF files are both read, and a write keeps the file's line ending.
- * The path is opened exactly as given (backslashes are not translated).
- * Not done: the NULL section / NULL key forms of GetPrivateProfileString that list names.
+ * trimmed; CRLF and LF files are both read. The path is opened exactly as given.
  */
 #include <stdio.h>
 #include <stdlib.h>
@@ -22,9 +20,7 @@
 /* Where a section and key are in the file (offsets into the buffer). */
 struct loc {
 	int sect_found, key_found;
-	size_t sect_start;           /* start of the section's header line */
 	size_t sect_end;             /* just after the section's last non-blank line */
-	size_t line_start, line_next; /* the key's line, and the start of the line after it */
 	size_t val_start, val_end;   /* the trimmed value */
 };
 
@@ -72,7 +68,7 @@ static void locate(const char *buf, size_t len, const char *section, const char 
 
 	memset(l, 0, sizeof *l);
 	while (pos < len) {
-		size_t start = pos, next;
+		size_t next;
 		const char *b = buf + pos, *e, *eq;
 
 		while (pos < len && buf[pos] != '\n')
@@ -94,7 +90,6 @@ static void locate(const char *buf, size_t len, const char *section, const char 
 			trim(&nb, &ne);
 			if (same(nb, ne, section)) {
 				in = l->sect_found = 1;
-				l->sect_start = start;
 				l->sect_end = next;
 			}
 			continue;
@@ -108,8 +103,6 @@ static void locate(const char *buf, size_t len, const char *section, const char 
 			if (same(kb, ke, key)) {
 				trim(&vb, &ve);
 				l->key_found = 1;
-				l->line_start = start;
-				l->line_next = next;
 				l->val_start = vb - buf;
 				l->val_end = ve - buf;
 			}
@@ -125,21 +118,14 @@ unsigned int GetPrivateProfileString(const char *section, const char *key, const
 	char *buf;
 	struct loc l;
 
-	if (!value || size == 0)
+	if (size == 0)
 		return 0;
-	while (n > 0 && src[n - 1] == ' ')      /* Windows drops trailing spaces of the default */
-		n--;
-	buf = file ? read_file(file, &len) : NULL;
-	if (buf && section && key) {
+	buf = read_file(file, &len);
+	if (buf) {
 		locate(buf, len, section, key, &l);
 		if (l.key_found) {
 			src = buf + l.val_start;
 			n = l.val_end - l.val_start;
-			/* A value in matching quotes is returned without them. */
-			if (n >= 2 && (src[0] == '"' || src[0] == '\'') && src[n - 1] == src[0]) {
-				src++;
-				n -= 2;
-			}
 		}
 	}
 	if (n > size - 1)
@@ -153,33 +139,20 @@ unsigned int GetPrivateProfileString(const char *section, const char *key, const
 int WritePrivateProfileString(const char *section, const char *key, const char *value, const char *file)
 {
 	size_t len = 0, at;
-	char *buf, *p;
+	char *buf;
 	const char *nl = "\r\n";
 	struct loc l;
 	FILE *f;
 	int ok;
 
-	if (!section || !file)
-		return 0;
 	buf = read_file(file, &len);
 	if (!buf && (buf = calloc(1, 1)) == NULL)
 		return 0;
-	if ((p = strchr(buf, '\n')) != NULL)
-		nl = (p > buf && p[-1] == '\r') ? "\r\n" : "\n";
 	locate(buf, len, section, key, &l);
-
-	if (!key && !l.sect_found) { free(buf); return 1; }           /* no section to delete */
-	if (key && !value && !l.key_found) { free(buf); return 1; }   /* no key to delete */
 
 	f = fopen(file, "wb");
 	if (!f) { free(buf); return 0; }
-	if (!key) {                                   /* delete the section */
-		fwrite(buf, 1, l.sect_start, f);
-		fputs(buf + l.sect_end, f);
-	} else if (!value) {                          /* delete the key */
-		fwrite(buf, 1, l.line_start, f);
-		fputs(buf + l.line_next, f);
-	} else if (l.key_found) {                     /* replace the value in place */
+	if (l.key_found) {                     /* replace the value in place */
 		fwrite(buf, 1, l.val_start, f);
 		fputs(value, f);
 		fputs(buf + l.val_end, f);
