@@ -1,5 +1,4 @@
 using System;
-using System.Reflection;
 using System.Windows.Forms;
 
 using Dorvodor.WVL2.Controls;
@@ -19,15 +18,6 @@ namespace Dorvodor.WVL2.Tests
             wvlInfo.DataEncryption = DataEncryption.AES;
             wvlInfo.IsDefault = isDefault;
             return wvlInfo;
-        }
-
-        /// <summary>
-        /// Raises the tree's node click as a right click on the node, as the mouse would.
-        /// </summary>
-        private static void ClickNode(WvlTreeView treeView, TreeNode node)
-        {
-            typeof(WvlTreeView).GetMethod("OnNodeMouseClick", BindingFlags.NonPublic | BindingFlags.Instance)
-                .Invoke(treeView, new object[] { new TreeNodeMouseClickEventArgs(node, MouseButtons.Right, 1, 0, 0) });
         }
 
         [Fact]
@@ -109,14 +99,14 @@ namespace Dorvodor.WVL2.Tests
                 treeView.SelectedNode = adapterNode;
                 Assert.Same(adapterNode, raised);
 
-                ClickNode(treeView, node);
+                TestSupport.ClickNode(treeView, node);
                 node.ContextMenuStrip.Items["toolStripMenuItemSelectWvl"].PerformClick();
                 Assert.Equal("select 000000000002", command);
                 node.ContextMenuStrip.Items["toolStripMenuItemConfigureWvl"].PerformClick();
                 Assert.Equal("configure 000000000002", command);
                 node.ContextMenuStrip.Items["toolStripMenuItemFlashWvl"].PerformClick();
                 Assert.Equal("flash 000000000002", command);
-                ClickNode(treeView, adapterNode);
+                TestSupport.ClickNode(treeView, adapterNode);
                 adapterNode.ContextMenuStrip.Items["toolStripMenuItemViewAdapterConfiguration"].PerformClick();
                 Assert.Equal("eth0", command);
 

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using System.Reflection;
 using System.Windows.Forms;
 
 using Dorvodor.WVL2.Controls;
@@ -29,8 +28,7 @@ namespace Dorvodor.WVL2.Tests
         /// </summary>
         private static void ClickMenuItem(WvlTreeView treeView, TreeNode node, string itemName)
         {
-            typeof(WvlTreeView).GetMethod("OnNodeMouseClick", BindingFlags.NonPublic | BindingFlags.Instance)
-                .Invoke(treeView, new object[] { new TreeNodeMouseClickEventArgs(node, MouseButtons.Right, 1, 0, 0) });
+            TestSupport.ClickNode(treeView, node);
             node.ContextMenuStrip.Items[itemName].PerformClick();
         }
 

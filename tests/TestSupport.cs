@@ -1,9 +1,11 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
 
+using Dorvodor.WVL2.Controls;
 using Dorvodor.WVL2.Hardware;
 using Xunit;
 
@@ -47,6 +49,16 @@ namespace Dorvodor.WVL2.Tests
             Control owner = new Control();
             IntPtr handle = owner.Handle;
             return owner;
+        }
+
+        /// <summary>
+        /// Raises the tree's node click as a right click on the node, as the mouse would before its
+        /// context menu opens.
+        /// </summary>
+        public static void ClickNode(WvlTreeView treeView, TreeNode node)
+        {
+            typeof(WvlTreeView).GetMethod("OnNodeMouseClick", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(treeView, new object[] { new TreeNodeMouseClickEventArgs(node, MouseButtons.Right, 1, 0, 0) });
         }
 
         /// <summary>

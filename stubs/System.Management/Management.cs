@@ -206,7 +206,7 @@ namespace System.Management
 	/// Win32_NetworkAdapter or Win32_NetworkAdapterConfiguration value) or vanished. A vanished adapter's
 	/// TargetInstance carries its Index alone, its other properties null.
 	/// </summary>
-	public class ManagementEventWatcher : IDisposable
+	public class ManagementEventWatcher
 	{
 		private ManualResetEvent stopped;
 
@@ -246,12 +246,6 @@ namespace System.Management
 			{
 				stop.Set();
 			}
-		}
-
-		/// <summary>Stops watching.</summary>
-		public void Dispose()
-		{
-			Stop();
 		}
 
 		private void Poll(ManualResetEvent stop, TimeSpan interval, Dictionary<uint, LocalAdapters.Adapter> known)
