@@ -85,7 +85,7 @@ namespace Dorvodor.WVL2.Tests
                     {
                         timer.Stop();
                         dialog.Controls.Find("stationName", true)[0].Text = "Configured";
-                        dialog.Controls.Find("ipAddress", true)[0].Text = "127.0.0.1";
+                        dialog.Controls.Find("ipAddress", true)[0].Text = "127.0.0.3";
                         ((Button)dialog.Controls.Find("okButton", true)[0]).PerformClick();
                     }
                 };
@@ -93,8 +93,12 @@ namespace Dorvodor.WVL2.Tests
                 ClickMenuItem(treeView, node, "toolStripMenuItemConfigureWvl");
 
                 Assert.Equal("Configured", unit.StationName);
-                Assert.Equal("127.0.0.1", unit.IPAddress);
-                Assert.True(TestSupport.PumpUntil(delegate { return node.Text == "Configured"; }, 10000));
+                Assert.Equal("127.0.0.3", unit.IPAddress);
+                // After the re-read at the new address, the node shows the new name and IP address.
+                Assert.True(TestSupport.PumpUntil(delegate
+                {
+                    return node.Text == "Configured" && node.Nodes.Cast<TreeNode>().Any(child => child.Text.EndsWith(": 127.0.0.3"));
+                }, 10000));
                 mainForm.Close();
             }
         }

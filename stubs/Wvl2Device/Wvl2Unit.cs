@@ -42,7 +42,7 @@ namespace Wvl2Device
             Address = IPAddress = address;
         }
 
-        /// <summary>The address the unit serves TCP at, taken at Start.</summary>
+        /// <summary>The address the unit serves TCP at; follows IPAddress once settings are applied.</summary>
         public string Address { get; set; }
 
         /// <summary>The IP address setting, carried by beacons.</summary>
@@ -82,11 +82,20 @@ namespace Wvl2Device
         /// </summary>
         public void Start()
         {
-            listener = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-            listener.Bind(new IPEndPoint(System.Net.IPAddress.Parse(Address), 1717));
-            listener.Listen(16);
-            new Thread(AcceptLoop) { IsBackground = true }.Start();
+            Listen();
             new Thread(BeaconLoop) { IsBackground = true }.Start();
+        }
+
+        /// <summary>
+        /// Serves TCP at Address:1717 from a new listener.
+        /// </summary>
+        private void Listen()
+        {
+            Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            socket.Bind(new IPEndPoint(System.Net.IPAddress.Parse(Address), 1717));
+            socket.Listen(16);
+            listener = socket;
+            new Thread(() => AcceptLoop(socket)) { IsBackground = true }.Start();
         }
 
         /// <summary>
@@ -161,7 +170,19 @@ namespace Wvl2Device
             {
                 case WvlConfigCommand.ClientConfigStart: return Int16Bytes((int)ServerMode);
                 case WvlConfigCommand.ClientConfigEnd: break;
-                case WvlConfigCommand.ClientConfigApplySettings: TattleTale = NewTattleTale(); break;
+                case WvlConfigCommand.ClientConfigApplySettings:
+                    TattleTale = NewTattleTale();
+                    if (IPAddress != Address)
+                    {
+                        // The unit answers at its new address; open connections finish as before.
+                        Address = IPAddress;
+                        if (listener != null)
+                        {
+                            listener.Close();
+                            Listen();
+                        }
+                    }
+                    break;
                 case WvlConfigCommand.GetApplicationVersion: return Ascii(ApplicationVersion);
                 case WvlConfigCommand.GetFirmwareVersion: return Ascii(FirmwareVersion);
                 case WvlConfigCommand.GetSerialNumber: return Ascii(SerialNumber);
@@ -257,18 +278,18 @@ namespace Wvl2Device
             return answer;
         }
 
-        private void AcceptLoop()
+        private void AcceptLoop(Socket socket)
         {
             while (true)
             {
                 Socket connection;
                 try
                 {
-                    connection = listener.Accept();
+                    connection = socket.Accept();
                 }
                 catch (Exception)
                 {
-                    return; // Dispose closed the listener.
+                    return; // Dispose, or a new address, closed the listener.
                 }
                 lock (connections)
                 {
