@@ -1,4 +1,5 @@
 using System;
+using System.Reflection;
 using System.Windows.Forms;
 
 using Dorvodor.WVL2.Controls;
@@ -142,6 +143,26 @@ namespace Dorvodor.WVL2.Tests
 
             Assert.Throws<ArgumentOutOfRangeException>(delegate { fadeOut.FadeRate = 1.5; });
             Assert.Throws<ArgumentOutOfRangeException>(delegate { fadeOut.FadeRate = -0.1; });
+
+            // Without FadeIn the auto close counts from the show, and leaving the form after
+            // hovering over it starts it again.
+            FadingForm hovered = new FadingForm();
+            hovered.AutoClose = true;
+            hovered.AutoCloseDuration = 200;
+            closed = false;
+            hovered.FormClosed += delegate { closed = true; };
+            hovered.Show();
+            typeof(FadingForm).GetMethod("OnMouseEnter", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(hovered, new object[] { EventArgs.Empty });
+            typeof(FadingForm).GetMethod("OnMouseLeave", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(hovered, new object[] { EventArgs.Empty });
+            Assert.True(TestSupport.PumpUntil(delegate { return closed; }, 5000));
+
+            using (FadingForm zeroRate = new FadingForm())
+            {
+                zeroRate.FadeIn = true;
+                zeroRate.FadeRate = 0;
+                zeroRate.Show();
+                Assert.Equal(1d, zeroRate.Opacity);
+            }
         }
 
         [Fact]

@@ -30,6 +30,7 @@ namespace Dorvodor.WVL2.Controls
 		private bool autoClose;
 		private bool forceClose;
 		private bool showing;
+		private bool showWithoutActivation;
 		private double fadeRate;
 
 		#endregion
@@ -191,7 +192,8 @@ namespace Dorvodor.WVL2.Controls
 			}
 			set
 			{
-				// Zero is accepted, and OnFormClosing then closes at once instead of fading.
+				// Zero is accepted: OnLoad then shows the form at once and OnFormClosing closes it at
+				// once, instead of fading.
 				if (value < 0 || value > 1)
 				{
 					throw new ArgumentOutOfRangeException("value");
@@ -219,6 +221,18 @@ namespace Dorvodor.WVL2.Controls
 				}
 
 				return createParams;
+			}
+		}
+
+		/// <summary>
+		/// Gets whether the window is shown without activating it; true once ShowNotification has
+		/// shown it.
+		/// </summary>
+		protected override bool ShowWithoutActivation
+		{
+			get
+			{
+				return this.showWithoutActivation;
 			}
 		}
 
@@ -281,7 +295,9 @@ namespace Dorvodor.WVL2.Controls
 		/// <param name="e">An <see cref="EventArgs"/> that contains the event data.</param>
 		protected override void OnLoad(EventArgs e)
 		{
-			if (this.fadeIn)						// The form should fade in.
+			// With a zero rate opacity would never rise, so the form is then shown at once.
+			if (this.fadeIn &&						// The form should fade in.
+				this.fadeRate > 0)					// The form has a valid fade rate.
 			{
 				this.SuspendLayout();
 				// Opacity is zeroed before base.OnLoad so the form starts invisible and the tick
@@ -290,6 +306,10 @@ namespace Dorvodor.WVL2.Controls
 				this.ResumeLayout();
 				this.showing = true;				// The form is being shown.
 				this.timerFade.Start();				// Start the fade timer.
+			}
+			else if (this.autoClose)				// The form is fully visible and should auto close.
+			{
+				this.timerAutoClose.Start();		// Start the auto close timer.
 			}
 
 			base.OnLoad(e);
@@ -315,10 +335,17 @@ namespace Dorvodor.WVL2.Controls
 		/// <param name="e">An <see cref="EventArgs"/> that contains the event data.</param>
 		protected override void OnMouseLeave(EventArgs e)
 		{
-			// Leaving does not restart the auto close timer. The form goes down the fade-out
-			// branch of the tick instead, which acts only when FadeOut is set.
+			// With FadeOut set, leaving fades the form out and closes it. Otherwise the auto close
+			// countdown that entering stopped starts again.
 			this.showing = false;			// The form is no longer being shown.
-			this.timerFade.Start();			// Start the fade timer.
+			if (this.fadeOut)				// The form should fade out.
+			{
+				this.timerFade.Start();		// Start the fade timer.
+			}
+			else if (this.autoClose)		// The form should auto close.
+			{
+				this.timerAutoClose.Start();	// Start the auto close timer.
+			}
 			base.OnMouseLeave(e);
 		}
 
@@ -336,7 +363,8 @@ namespace Dorvodor.WVL2.Controls
 
 
 			// Keeps the Windows Forms visible state in step with the window already shown natively
-			// above.
+			// above. ShowWithoutActivation keeps this from activating the window.
+			this.showWithoutActivation = true;
 			base.Show();
 		}
 
@@ -371,9 +399,8 @@ namespace Dorvodor.WVL2.Controls
 					{
 						this.timerFade.Stop();				// Stop the fade timer.
 
-						// This is the only place the auto close timer starts. AutoCloseDuration
-						// therefore counts from full opacity, and AutoClose acts only when FadeIn
-						// is set.
+						// After a fade in, AutoCloseDuration counts from full opacity. Without one,
+						// OnLoad starts the auto close timer.
 						if (rounded >= 1d && this.autoClose)// The form is fully visible and should auto close.
 						{
 							this.timerAutoClose.Start();	// Start the auto close timer.

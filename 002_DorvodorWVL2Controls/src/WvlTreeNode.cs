@@ -359,8 +359,11 @@ namespace Dorvodor.WVL2.Controls
 				}
 			}
 
-			// A new Font is built from the current one on every update; if the node has no font
-			// and is not yet in a TreeView, the style is left unchanged.
+			// A new Font is built from the current one on every update, and the one it replaces is
+			// disposed; if the node has no font and is not yet in a TreeView, the style is left
+			// unchanged.
+			System.Drawing.Font previousFont = this.NodeFont;
+
 			if (wvlInfo.IsDefault)
 			{
 				if (this.NodeFont != null)
@@ -382,6 +385,13 @@ namespace Dorvodor.WVL2.Controls
 				{
 					this.NodeFont = new System.Drawing.Font(TreeView.Font, System.Drawing.FontStyle.Regular);
 				}
+			}
+
+			// Mono's NodeFont falls back to the TreeView's own font, which is not the node's to
+			// dispose.
+			if (previousFont != null && (TreeView == null || previousFont != TreeView.Font))
+			{
+				previousFont.Dispose();
 			}
 		}
     }
