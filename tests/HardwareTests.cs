@@ -217,6 +217,12 @@ namespace Dorvodor.WVL2.Tests
                 manager.Start();
                 Assert.True(TestSupport.PumpUntil(delegate { return scanComplete; }, 10000));
                 manager.Stop();
+
+                // Started again after its scan finished, it scans again.
+                scanComplete = false;
+                manager.Start();
+                Assert.True(TestSupport.PumpUntil(delegate { return scanComplete; }, 10000));
+                manager.Stop();
             }
 
             NetworkInterface[] ethernet = NetworkInterface.GetAllNetworkInterfaces()

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 
 using Dorvodor.WVL2.Hardware;
 using Jungo;
@@ -86,6 +87,13 @@ namespace Dorvodor.WVL2.Tests
                     Assert.True(complete);
                     Assert.Equal(firmware, File.ReadAllBytes(Path.Combine(unit.FileFolder, "firmware.bin")));
 
+                    // A stream just written to is sent from its start.
+                    MemoryStream written = new MemoryStream();
+                    written.Write(firmware, 0, 100);
+                    Task<bool> transfer = Task.Run(delegate { return wvlClient.TransferFile(written, WvlTransferFileType.Firmware, "written.bin"); });
+                    Assert.True(transfer.Wait(10000) && transfer.Result);
+                    Assert.Equal(firmware.Take(100), File.ReadAllBytes(Path.Combine(unit.FileFolder, "written.bin")));
+
                     Assert.True(wvlClient.EndConfigSession());
                     wvlClient.Disconnect();
                 }
@@ -97,7 +105,11 @@ namespace Dorvodor.WVL2.Tests
         {
             Wvl2Unit unit = new Wvl2Unit();
             WDU_DEVICE deviceInfo;
-            IntPtr handle = wdu_lib_decl.PlugSimulatedDeviceForTests(unit.Answer, out deviceInfo);
+            // Each answer comes after many successful reads of no bytes.
+            IntPtr handle = wdu_lib_decl.PlugSimulatedDeviceForTests(delegate(byte[] packet)
+            {
+                return Enumerable.Repeat(new byte[0], 1000000).Concat(unit.Answer(packet)).ToArray();
+            }, out deviceInfo);
             WvlInfo wvlInfo = new WvlInfo();
             wvlInfo.ConnectionType = WvlConnectionType.Usb;
             wvlInfo.UsbDevice = new UsbDevice(handle, deviceInfo);

@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 
 using Dorvodor.WVL2.Hardware;
@@ -38,6 +40,12 @@ namespace Dorvodor.WVL2.Tests
                 unit.DhcpEnabled = true;
                 unit.Start();
                 wvlManager.Start();
+
+                // While the UI thread is busy the unit is read and reported: the list can be read
+                // from another thread meanwhile.
+                Thread.Sleep(4000);
+                Task<WvlInfo[]> detected = Task.Run(delegate { return wvlManager.GetDetectedWvls(); });
+                Assert.True(detected.Wait(5000));
 
                 Assert.True(TestSupport.PumpUntil(delegate { return this.events.Count > 0; }, 10000));
                 TestSupport.PumpUntil(delegate { return false; }, 2500);

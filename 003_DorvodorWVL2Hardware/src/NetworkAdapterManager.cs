@@ -38,7 +38,8 @@ namespace Dorvodor.WVL2.Hardware
 		}
 
 		/// <summary>
-		/// Same numbering rule as AdapterTypeId; NULL_ENUM_VALUE marks a missing status.
+		/// Same numbering rule as AdapterTypeId; NULL_ENUM_VALUE marks a missing status and lies
+		/// past the values WMI names (0 to 12), so that no real status is taken for it.
 		/// </summary>
 		private enum NetConnectionStatus : ushort
 		{
@@ -53,7 +54,9 @@ namespace Dorvodor.WVL2.Hardware
 			Authenticating = 8,
 			Authentication_Succeeded = 9,
 			Authentication_Failed = 10,
-			NULL_ENUM_VALUE = 11
+			Invalid_Address = 11,
+			Credentials_Required = 12,
+			NULL_ENUM_VALUE = ushort.MaxValue
 		}
 		#endregion
 		
@@ -192,10 +195,10 @@ namespace Dorvodor.WVL2.Hardware
 				{
 					getAdaptersThread.Abort();
 					getAdaptersThread.Join();
-					// The reference is cleared only when the thread was still running, so after a
-					// scan that finished on its own a later Start does not scan again.
-					getAdaptersThread = null;
 				}
+				// The reference is cleared also after a scan that finished on its own, so a later
+				// Start scans again and restarts the watcher.
+				getAdaptersThread = null;
 			}
 			
 			watcher.Stop();

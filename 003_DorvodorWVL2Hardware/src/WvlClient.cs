@@ -1020,6 +1020,9 @@ namespace Dorvodor.WVL2.Hardware
                 // The size is also sent in a 32-bit field below, and it is compared against the
                 // byte count to decide whether the final wait happens.
                 fileSize = (Int32) stream.Length;
+                // The whole stream is announced, so it is read from its start, also when the caller
+                // has just written it.
+                stream.Position = 0;
             }
 
             Byte[] txFileSize = BitConverter.GetBytes(IPAddress.HostToNetworkOrder((Int32) stream.Length));
@@ -1074,10 +1077,11 @@ namespace Dorvodor.WVL2.Hardware
                 // This point is reached only when every byte was acknowledged. Any failure above
                 // skips the final wait and returns false.
                 int receiveTimeout = wvlComm.ReceiveTimeout;
-                // The wait allows 1 ms per 50 bytes plus 30%. For example, a 100,000-byte file
-                // gives 2000 + 600 = 2600.
+                // The wait allows 1 ms per 50 bytes plus 30%, and never less than the normal
+                // timeout. For example, a 100,000-byte file gives 2000 + 600 = 2600.
                 int fileTransferTimeout = fileSize/50;
                 fileTransferTimeout += (int) (fileTransferTimeout*FileTransferTimeoutBuffer);
+                fileTransferTimeout = Math.Max(fileTransferTimeout, receiveTimeout);
                 wvlComm.ReceiveTimeout = fileTransferTimeout;
                 if (ReadCommand(WvlConfigCommand.TransferFile, null, out fileTransferred))
                 {

@@ -211,8 +211,16 @@ namespace Dorvodor.WVL2.Hardware
                 if (this.socket.Connected)
                 {
                     // Shutdown runs only on a connected socket. An unconnected one is just closed.
-                    this.socket.Shutdown(SocketShutdown.Both);
-                    this.socket.Disconnect(true);
+                    // A peer that has dropped the connection makes these throw; the socket is
+                    // closed all the same.
+                    try
+                    {
+                        this.socket.Shutdown(SocketShutdown.Both);
+                        this.socket.Disconnect(true);
+                    }
+                    catch (SocketException)
+                    {
+                    }
                 }
 
                 this.socket.Close();

@@ -298,17 +298,17 @@ namespace Dorvodor.WVL2.Hardware
             // This is not desired behaviour in this implementation.
             // When 0 bytes are actually received, reception will be attempted again, and this
             // is will continue until some bytes are received or other error occures.
-            if ((status == WD_ERROR_CODES.WD_STATUS_SUCCESS) && (bytesAffected == 0))
+            while ((status == WD_ERROR_CODES.WD_STATUS_SUCCESS) && (bytesAffected == 0))
             {
-                // A successful read of 0 bytes is not returned. The read is repeated until at
-                // least one byte arrives or TransferBulk reports a non-success status, so this
-                // call returns 0 only on a failed transfer.
-                return this.Receive(buffer, offset, length);
+                // A successful read of 0 bytes is not returned. The read is repeated, in this loop
+                // rather than by recursion so that many empty reads cannot overflow the stack,
+                // until at least one byte arrives or TransferBulk reports a non-success status, so
+                // this call returns 0 only on a failed transfer.
+                status = this.ReadPipe.TransferBulk(true, 0, buffer, (uint)length,
+                    ref bytesAffected, (uint)this.timeoutRx);
             }
-            else
-            {
-                return (int)bytesAffected;
-            }
+
+            return (int)bytesAffected;
         }
         #endregion
 

@@ -210,8 +210,10 @@ namespace Dorvodor.WVL2.Hardware
                 // thread has ended.
                 this.listenThread.Abort();
                 this.listenThread.Join();
-                this.listenThread = null;
             }
+
+            // Also a thread that a socket error ended is let go, so that Start listens again.
+            this.listenThread = null;
 
             if (this.monitorThread != null && this.monitorThread.IsAlive)
             {
@@ -282,8 +284,10 @@ namespace Dorvodor.WVL2.Hardware
                 {
                     done = false;
                     // Closing the socket in Stop interrupts the blocking ReceiveFrom; running then
-                    // decides whether to exit or reopen.
-                    if (e.SocketErrorCode == SocketError.Interrupted)
+                    // decides whether to exit or reopen. A datagram too large for the buffer, from
+                    // any sender on the shared port, is dropped the same way.
+                    if (e.SocketErrorCode == SocketError.Interrupted ||
+                        e.SocketErrorCode == SocketError.MessageSize)
                     {
                         done = this.running;
                     } else
@@ -334,15 +338,22 @@ namespace Dorvodor.WVL2.Hardware
 
                         if (dt < DateTime.Now)
                         {
-                            // Lock and remove from dictionary
+                            bool removed;
+
+                            // Lock and remove from dictionary, unless a beacon has refreshed
+                            // LastSeen since the check above.
                             lock (this.wvls)
                             {
-                                this.wvls.Remove(wvl.SerialNumber);
+                                removed = (wvl.LastSeen.AddMilliseconds(MonitorTimeout) < DateTime.Now) &&
+                                    this.wvls.Remove(wvl.SerialNumber);
                             }
 
                             // Raised on the monitor thread after the lock is released, once per
                             // removed unit.
-                            this.OnWvlTimedOut(new WvlEventArgs(wvl));
+                            if (removed)
+                            {
+                                this.OnWvlTimedOut(new WvlEventArgs(wvl));
+                            }
                         }
                     }
 

@@ -81,7 +81,10 @@ namespace Dorvodor.WVL2.Hardware
         /// </summary>
         public UsbDevice[] GetDetectedWvls()
         {
-            return deviceList.ToArray();
+            // The driver's callbacks change the list under the same lock.
+            lock(deviceList) {
+                return deviceList.ToArray();
+            }
         }
 
         /// <summary>
@@ -188,7 +191,11 @@ namespace Dorvodor.WVL2.Hardware
                 }
             }
             // The list is cleared either way. Without simulateDetach, remaining devices are
-            // dropped without any detach event.
+            // disposed and dropped without any detach event.
+            foreach (UsbDevice device in GetDetectedWvls())
+            {
+                device.Dispose();
+            }
             deviceList.Clear();
         }
 

@@ -102,9 +102,13 @@ namespace Dorvodor.WVL2.Hardware
 		{
 			List<WvlInfo> wvlInfos = new List<WvlInfo>();
 
-			foreach (KeyValuePair<string, WvlInfo> kvp in this.wvls)
+			// The listener threads add and remove entries under the same lock.
+			lock (this.wvls)
 			{
-				wvlInfos.Add(kvp.Value);
+				foreach (KeyValuePair<string, WvlInfo> kvp in this.wvls)
+				{
+					wvlInfos.Add(kvp.Value);
+				}
 			}
 
 			return wvlInfos.ToArray();
@@ -460,11 +464,12 @@ namespace Dorvodor.WVL2.Hardware
 					this.selectedWvl = wvlInfo;
 				}
 
-				// Listener events arrive on other threads. Invoke runs the handler on the UI
-				// thread and blocks until it returns.
+				// Listener events arrive on other threads. BeginInvoke runs the handler on the UI
+				// thread without waiting for it: a listener thread may hold the list's lock here,
+				// and the UI thread may be waiting for that lock.
 				if (this.owner.InvokeRequired)
 				{
-					this.owner.Invoke((MethodInvoker)delegate()
+					this.owner.BeginInvoke((MethodInvoker)delegate()
 						{
 							this.OnWvlAdded(new WvlEventArgs(wvlInfo));
 						});
@@ -492,7 +497,7 @@ namespace Dorvodor.WVL2.Hardware
 			{
 				if (this.owner.InvokeRequired)
 				{
-					this.owner.Invoke((MethodInvoker)delegate()
+					this.owner.BeginInvoke((MethodInvoker)delegate()
 						{
 							this.OnWvlRemoved(new WvlEventArgs(wvlInfo));
 						});
@@ -518,9 +523,11 @@ namespace Dorvodor.WVL2.Hardware
 				{
 					wvl = this.wvls[wvlInfo.SerialNumber];
 
-					// The settings file is rewritten only when the selected adapter switches
-					// between wireless and USB.
-					if ((wvlInfo.SerialNumber == this.selectedWvl.SerialNumber) && (wvlInfo.ConnectionType != this.selectedWvl.ConnectionType))
+					// The settings file is rewritten when the selected adapter switches between
+					// wireless and USB. When wvlInfo is the selected entry itself, the caller has
+					// already changed it, so the comparison cannot see the switch.
+					if ((wvlInfo.SerialNumber == this.selectedWvl.SerialNumber) &&
+						((wvlInfo.ConnectionType != this.selectedWvl.ConnectionType) || (wvlInfo == this.selectedWvl)))
 					{
 						WvlManager.WriteSelectedWvl(wvlInfo);
 					}
@@ -532,7 +539,7 @@ namespace Dorvodor.WVL2.Hardware
 
 			if (this.owner.InvokeRequired)
 			{
-				this.owner.Invoke((MethodInvoker)delegate()
+				this.owner.BeginInvoke((MethodInvoker)delegate()
 					{
 						this.OnWvlChanged(new WvlEventArgs(wvlInfo));
 					});

@@ -252,8 +252,9 @@ namespace Wvl2Device
             file = null;
             Directory.CreateDirectory(FileFolder);
             File.WriteAllBytes(Path.Combine(FileFolder, fileName), content);
-            // The client waits fileSize/50 ms + 30% (without limit under 50 bytes): pause half that.
-            pause = fileSize < 50 ? 5 : fileSize / 100;
+            // Storing takes 200 ms plus 1 ms per 100 bytes; the client waits at least its normal
+            // timeout (1000 ms), and fileSize/50 ms + 30% for a larger file.
+            pause = 200 + fileSize / 100;
             return new[] { Reply(command, clientId, 0, null), Reply(command, clientId, 0, null) };
         }
 
