@@ -206,10 +206,15 @@ namespace Dorvodor.WVL2.Hardware
 
             if (this.listenThread != null && this.listenThread.IsAlive)
             {
-                // Join waits until the abort has finished, so the field is only cleared once the
-                // thread has ended.
-                this.listenThread.Abort();
-                this.listenThread.Join();
+                // Closing the socket ends the listener by itself, so it is aborted only if it has
+                // not ended within a second: an abort that reaches a thread which is already
+                // ending kills the process under Mono. Join waits until the abort has finished,
+                // so the field is only cleared once the thread has ended.
+                if (!this.listenThread.Join(1000))
+                {
+                    this.listenThread.Abort();
+                    this.listenThread.Join();
+                }
             }
 
             // Also a thread that a socket error ended is let go, so that Start listens again.
