@@ -288,25 +288,24 @@ namespace Dorvodor.WVL2.Hardware
                 "USB communications does not allow offset values other than 0 in Receive method.");
             
             uint bytesAffected = 0;
+            WD_ERROR_CODES status;
             // The offset is never passed on, so data always lands from buffer[0]. The status only
             // separates an empty success from a failure, and on failure whatever count
             // bytesAffected holds is returned.
-            WD_ERROR_CODES status = this.ReadPipe.TransferBulk(true, 0, buffer, (uint)length,
-                ref bytesAffected, (uint)this.timeoutRx);
-            
             // When reading throw timeout, block will receive 0 bytes.
             // This is not desired behaviour in this implementation.
             // When 0 bytes are actually received, reception will be attempted again, and this
             // is will continue until some bytes are received or other error occures.
-            while ((status == WD_ERROR_CODES.WD_STATUS_SUCCESS) && (bytesAffected == 0))
+            do
             {
-                // A successful read of 0 bytes is not returned. The read is repeated, in this loop
-                // rather than by recursion so that many empty reads cannot overflow the stack,
-                // until at least one byte arrives or TransferBulk reports a non-success status, so
-                // this call returns 0 only on a failed transfer.
                 status = this.ReadPipe.TransferBulk(true, 0, buffer, (uint)length,
                     ref bytesAffected, (uint)this.timeoutRx);
             }
+            // A successful read of 0 bytes is not returned. The read is repeated, in this loop
+            // rather than by recursion so that many empty reads cannot overflow the stack, until
+            // at least one byte arrives or TransferBulk reports a non-success status, so this call
+            // returns 0 only on a failed transfer.
+            while ((status == WD_ERROR_CODES.WD_STATUS_SUCCESS) && (bytesAffected == 0));
 
             return (int)bytesAffected;
         }
