@@ -10,5 +10,5 @@ mkdir -p "${TMPDIR:-/tmp}/wvl2-files"
 mono stubs/Wvl2Device/bin/Debug/net48/Wvl2Device.exe --address 127.0.0.1 --files "${TMPDIR:-/tmp}/wvl2-files" &
 unit=$!
 trap 'kill $unit' EXIT
-program=001_DorvodorWVL2GUIProperties/bin/Debug/net48/Dorvodor.WVL2.GUI.exe
+program=Dorvodor.WVL2.GUI/bin/Debug/net48/Dorvodor.WVL2.GUI.exe
 if [ -n "$DISPLAY" ]; then mono "$program"; else xvfb-run -a mono "$program"; fi

@@ -1,6 +1,6 @@
 // STAND-IN for one WVL2 unit (an Ethernet-to-wireless bridge, a device that cannot be had here).
 // Written from the program's own callers: WvlClient.cs for the configuration protocol,
-// WvlListenerUdp.cs.cs for the beacon. It keeps its settings in memory and stores received files
+// WvlListenerUdp.cs for the beacon. It keeps its settings in memory and stores received files
 // in a folder. Its IPAddress setting only takes loopback addresses, since beacons carry it and
 // the manager connects to it.
 
