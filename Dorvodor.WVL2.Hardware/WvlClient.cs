@@ -202,26 +202,26 @@ namespace Dorvodor.WVL2.Hardware
 
             // Set up packet.
 
-            txBuffer[0] = Header1;
-            txBuffer[1] = Header2;
+            txBuffer[MessageHeaderOffset] = Header1;
+            txBuffer[MessageHeaderOffset + 1] = Header2;
             // The length field counts every byte after the header and the length field itself.
             // With no data that is 9 - 4 = 5 (command plus client id); with 2 data bytes it is 7.
-            Int16 payloadLength = (Int16) (packetLength - 4);
+            Int16 payloadLength = (Int16) (packetLength - MessageCommandOffset);
 
             // Length in network byte order.
             Byte[] txLength = BitConverter.GetBytes(IPAddress.HostToNetworkOrder(payloadLength));
-            txBuffer[2] = txLength[0];
-            txBuffer[3] = txLength[1];
+            txBuffer[MessageLengthOffset] = txLength[0];
+            txBuffer[MessageLengthOffset + 1] = txLength[1];
 
-            txBuffer[4] = (Byte)command;
+            txBuffer[MessageCommandOffset] = (Byte)command;
 
             // The client id takes four bytes, most significant first, so 128 goes out as 0x00,
             // 0x00, 0x00, 0x80.
             Byte[] clientId = BitConverter.GetBytes(IPAddress.HostToNetworkOrder(ClientId));
-            txBuffer[5] = clientId[0];
-            txBuffer[6] = clientId[1];
-            txBuffer[7] = clientId[2];
-            txBuffer[8] = clientId[3];
+            txBuffer[MessageClientIdOffset] = clientId[0];
+            txBuffer[MessageClientIdOffset + 1] = clientId[1];
+            txBuffer[MessageClientIdOffset + 2] = clientId[2];
+            txBuffer[MessageClientIdOffset + 3] = clientId[3];
 
             if (dataLength > 0)
             {
@@ -319,7 +319,7 @@ namespace Dorvodor.WVL2.Hardware
                 return false;
             }
 
-            if ((rxBuffer[0] != Header1) || (rxBuffer[1] != Header2))
+            if ((rxBuffer[MessageHeaderOffset] != Header1) || (rxBuffer[MessageHeaderOffset + 1] != Header2))
             {
                 return false;
             }
