@@ -280,12 +280,12 @@ namespace Dorvodor.WVL2.Controls
 				ContainerControl c = cc as ContainerControl;
 				if( c != null  )
 				{
-					c.ActiveControl = (Control)this;
+					c.ActiveControl = this;
 					r = true; 
 				} 
 				else 
 				{
-					r = cc.ActivateControl((Control)this);
+					r = cc.ActivateControl(this);
 				}
 				if (!r) 
 					return;

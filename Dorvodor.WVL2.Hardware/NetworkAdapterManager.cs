@@ -332,7 +332,7 @@ namespace Dorvodor.WVL2.Hardware
 					UpdateNetworkAdapter(netAdapter);
 				}
 			}
-			else if ((ushort)type == 0 &&
+			else if (type == AdapterTypeId.Ethernet_802_3 &&
 				status != NetConnectionStatus.NULL_ENUM_VALUE)
 			{
 				netAdapter.Description = obj["Description"].ToString();
@@ -386,7 +386,7 @@ namespace Dorvodor.WVL2.Hardware
 					// added to a virtual machine. Although these adapters are not connected to any network
 					// device they will be listed in this collection. To exclude these adapters check that
 					// the NetConnectionStatus property is set.
-					if ((ushort)adapterType == 0 &&
+					if (adapterType == AdapterTypeId.Ethernet_802_3 &&
 						connectionStatus != NetConnectionStatus.NULL_ENUM_VALUE)
 					{
 						NetworkAdapter adapter = new NetworkAdapter();
@@ -504,9 +504,8 @@ namespace Dorvodor.WVL2.Hardware
 					// rawSsid[4] to rawSsid[n] = string data.
 					// The first four bytes are skipped and the remaining bytes are converted to an
 					// ASCII string.
-					string temp = Encoding.ASCII.GetString(rawSsid, 4, rawSsid.Length - 4);
 					// Trailing zero padding after the SSID length is removed.
-					ssid = temp.Trim(new char[] { (char)0 });
+					ssid = Encoding.ASCII.GetString(rawSsid, 4, rawSsid.Length - 4).Trim(new char[] { (char)0 });
 					// An SSID starting with a control character is reported as empty. An empty
 					// string still counts as wireless, unlike null.
 					if (string.IsNullOrEmpty(ssid) == false && Char.IsControl(ssid, 0) == true)

@@ -171,9 +171,8 @@ namespace Dorvodor.WVL2.Hardware
                     if (IPAddress.TryParse(this.ipAddress, out serverIP))
                     {
                         IPEndPoint serverEndPoint = new IPEndPoint(serverIP, PORT);
-                        EndPoint castedEndPoint = serverEndPoint;
 
-                        IAsyncResult result = this.socket.BeginConnect(castedEndPoint, null, null);
+                        IAsyncResult result = this.socket.BeginConnect(serverEndPoint, null, null);
 
                         // The connect must finish within 100 ms. Otherwise the socket is closed
                         // and dropped, so the next Connect builds a new one with the 1000 ms

@@ -94,7 +94,7 @@ namespace Dorvodor.WVL2.Hardware
 			{
 				// Blocks the caller for up to 100 ms. The wait does not clear a manual-reset
 				// event, so repeated reads return the same answer.
-				bool result = diagDeviceAttachedEvent.WaitOne((Int32)100, false);
+				bool result = diagDeviceAttachedEvent.WaitOne(100, false);
 				Trace.WriteLine("WvlListenerDiag.Get_WvlAttached = " + result.ToString());
 				return result;
 			}
@@ -107,7 +107,7 @@ namespace Dorvodor.WVL2.Hardware
 		{
 			get
 			{
-				bool result = diagDeviceDetachedEvent.WaitOne((Int32)100, false);
+				bool result = diagDeviceDetachedEvent.WaitOne(100, false);
 				Trace.WriteLine("WvlListnerDiag.Get_WvlDetached = " + result.ToString());
 				return result;
 			}
@@ -116,7 +116,7 @@ namespace Dorvodor.WVL2.Hardware
 		{
 			get
 			{
-				bool result = diagOwnsWinDriverEvent.WaitOne((Int32)100, false);
+				bool result = diagOwnsWinDriverEvent.WaitOne(100, false);
 				Trace.WriteLine("WvlListenerDiag.Get_OwnsWinDriver = " + result.ToString());
 				return result;
 			}

@@ -258,10 +258,9 @@ namespace Dorvodor.WVL2.Hardware
                 {
                     // Create a listener UDP port
                     IPEndPoint localEP = new IPEndPoint(IPAddress.Any, Port);
-                    IPEndPoint remoteEP = new IPEndPoint(IPAddress.Any, 0);
                     // ReceiveFrom overwrites this with the sender, but the address used is the one
                     // inside the beacon text.
-                    EndPoint ep = (EndPoint)remoteEP;
+                    EndPoint ep = new IPEndPoint(IPAddress.Any, 0);
 
                     // Create a UDP socket and connect it to the local endpoint
                     this.socket = new Socket(localEP.Address.AddressFamily, SocketType.Dgram, ProtocolType.Udp);
@@ -299,7 +298,7 @@ namespace Dorvodor.WVL2.Hardware
                     {
                         // Any other socket error ends listening for good, and the message box is
                         // shown from the background thread.
-                        MessageBox.Show(e.ErrorCode.ToString("x8") + " : " + e.Message.ToString());
+                        MessageBox.Show(e.ErrorCode.ToString("x8") + " : " + e.Message);
                     }
                 }
                 catch (ThreadAbortException)
