@@ -276,18 +276,18 @@ namespace Dorvodor.WVL2.Controls
 			IContainerControl cc = GetContainerControl();
 			if( cc != null )
 			{
-				bool r = true;
+				bool activated = true;
 				ContainerControl c = cc as ContainerControl;
 				if( c != null  )
 				{
 					c.ActiveControl = this;
-					r = true; 
+					activated = true; 
 				} 
 				else 
 				{
-					r = cc.ActivateControl(this);
+					activated = cc.ActivateControl(this);
 				}
-				if (!r) 
+				if (!activated) 
 					return;
 			}
 			DefWndProc(ref m); 

@@ -6,8 +6,8 @@ using System.Net;
 namespace Dorvodor.WVL2.Hardware
 {
     /// <summary>
-    /// TCP/IP communication protocol implementation for IDriver hardware interface.
-    /// This class connects to the Ethernet driver device and provides IDriver functions
+    /// TCP/IP communication protocol implementation for IWvlComm hardware interface.
+    /// This class connects to the Ethernet driver device and provides IWvlComm functions
     /// on top of it.
     /// </summary>
     public class WvlCommTcp : IWvlComm
@@ -83,9 +83,9 @@ namespace Dorvodor.WVL2.Hardware
             return currentFrame.ToString().Trim();
         }
 
-        #region IDriver Members
+        #region IWvlComm Members
         /// <summary>
-        /// Gets a value indicating whether a connection to IDriver driver is open.
+        /// Gets a value indicating whether a connection to IWvlComm driver is open.
         /// </summary>
         public bool Connected
         {
@@ -144,7 +144,7 @@ namespace Dorvodor.WVL2.Hardware
         }
 
         /// <summary>
-        /// Establishes a connection with the IDriver driver device.
+        /// Establishes a connection with the IWvlComm driver device.
         /// </summary>
         public void Connect()
         {
@@ -201,7 +201,7 @@ namespace Dorvodor.WVL2.Hardware
         }
 
         /// <summary>
-        /// Closes the connection with the IDriver driver device.
+        /// Closes the connection with the IWvlComm driver device.
         /// </summary>
         public void Disconnect()
         {

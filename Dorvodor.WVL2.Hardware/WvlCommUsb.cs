@@ -6,8 +6,8 @@ using Jungo;
 namespace Dorvodor.WVL2.Hardware
 {
     /// <summary>
-    /// USB communication protocol implementation for IDriver hardware interface.
-    /// This class connects to the USB driver device and provides IDriver functions
+    /// USB communication protocol implementation for IWvlComm hardware interface.
+    /// This class connects to the USB driver device and provides IWvlComm functions
     /// on top of it.
     /// </summary>
     public class WvlCommUsb : IWvlComm
@@ -136,9 +136,9 @@ namespace Dorvodor.WVL2.Hardware
             return currentFrame.ToString().Trim();
         }
         
-        #region IDriver Members
+        #region IWvlComm Members
         /// <summary>
-        /// Gets a value indicating whether a connection to IDriver driver is open.
+        /// Gets a value indicating whether a connection to IWvlComm driver is open.
         /// </summary>
         public bool Connected
         {
@@ -193,7 +193,7 @@ namespace Dorvodor.WVL2.Hardware
         }
 
         /// <summary>
-        /// Establishes a connection with the IDriver driver device.
+        /// Establishes a connection with the IWvlComm driver device.
         /// </summary>
         public void Connect()
         {
@@ -222,7 +222,7 @@ namespace Dorvodor.WVL2.Hardware
         }
 
         /// <summary>
-        /// Closes the connection with the IDriver driver device.
+        /// Closes the connection with the IWvlComm driver device.
         /// </summary>
         public void Disconnect()
         {

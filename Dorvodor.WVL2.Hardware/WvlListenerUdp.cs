@@ -28,7 +28,7 @@ namespace Dorvodor.WVL2.Hardware
 
         /// <summary>
         /// Set to a value slightly larger than the largest known beacon string.
-        /// Given two possible uributes are a maximum of 15 characters, then the
+        /// Given two possible attributes are a maximum of 15 characters, then the
         /// length of the beacon should never exceed the following:
         /// 
         ///     15 IP Address
@@ -249,10 +249,9 @@ namespace Dorvodor.WVL2.Hardware
             string beacon;
 
             byte[] buffer = new byte[MaxBeaconSize];
-            bool done = true;
-            // The loop continues while done is true; an interrupted receive rebuilds the socket
-            // unless Stop has cleared running.
-            while (done)
+            bool listening = true;
+            // An interrupted receive rebuilds the socket unless Stop has cleared running.
+            while (listening)
             {
                 try
                 {
@@ -271,7 +270,7 @@ namespace Dorvodor.WVL2.Hardware
                     this.socket.Bind(localEP);
 
                     // listen for data from the WVL
-                    while (done && this.socket != null)
+                    while (listening && this.socket != null)
                     {
                         // I have to set the EndPoint here again because
                         // the ReceiveFrom call uses it as an inout parameter and
@@ -286,14 +285,14 @@ namespace Dorvodor.WVL2.Hardware
                 }
                 catch (SocketException e)
                 {
-                    done = false;
+                    listening = false;
                     // Closing the socket in Stop interrupts the blocking ReceiveFrom; running then
                     // decides whether to exit or reopen. A datagram too large for the buffer, from
                     // any sender on the shared port, is dropped the same way.
                     if (e.SocketErrorCode == SocketError.Interrupted ||
                         e.SocketErrorCode == SocketError.MessageSize)
                     {
-                        done = this.running;
+                        listening = this.running;
                     } else
                     {
                         // Any other socket error ends listening for good, and the message box is
@@ -303,7 +302,7 @@ namespace Dorvodor.WVL2.Hardware
                 }
                 catch (ThreadAbortException)
                 {
-                    done = false;
+                    listening = false;
                 }
                 finally
                 {
@@ -482,7 +481,7 @@ namespace Dorvodor.WVL2.Hardware
         {
             this.Dispose(true);
 
-            // Call the garbage collector to removeDevice from finalization queue
+            // Call the garbage collector to remove this from finalization queue
             GC.SuppressFinalize(this);
         }
 
